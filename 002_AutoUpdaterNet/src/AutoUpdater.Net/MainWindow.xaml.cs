@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace AutoUpdater.Net
+{
+    /// <summary>
+    /// Interaction logic for UpdateReadyWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
