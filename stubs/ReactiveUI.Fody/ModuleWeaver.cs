@@ -1,14 +1,102 @@
+// Stand-in for the ReactiveUI.Fody weaver (not served): each [Reactive] auto-property of a class that implements
+// ReactiveUI.IReactiveObject gets the setter `this.RaiseAndSetIfChanged(ref <backing field>, value, "Name")`.
 using System.Collections.Generic;
+using System.Linq;
 using Fody;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 
 public class ModuleWeaver : BaseModuleWeaver
 {
+    private const string ReactiveAttributeName = "ReactiveUI.Fody.Helpers.ReactiveAttribute";
+
     public override void Execute()
     {
+        MethodReference raiseAndSetIfChanged = null;
+
+        foreach (var type in ModuleDefinition.GetTypes())
+        {
+            foreach (var property in type.Properties.Where(p => p.CustomAttributes.Any(a => a.AttributeType.FullName == ReactiveAttributeName)))
+            {
+                if (!ImplementsReactiveObject(type))
+                {
+                    throw new WeavingException($"{type.FullName}.{property.Name} is [Reactive], but {type.FullName} is no IReactiveObject");
+                }
+
+                var field = type.Fields.FirstOrDefault(f => f.Name == $"<{property.Name}>k__BackingField");
+                if (field == null || property.SetMethod == null)
+                {
+                    throw new WeavingException($"{type.FullName}.{property.Name} is [Reactive], but no auto-property with a setter");
+                }
+
+                raiseAndSetIfChanged ??= FindRaiseAndSetIfChanged();
+                WeaveSetter(type, property, field, raiseAndSetIfChanged);
+                WriteInfo($"ReactiveUI.Fody: {type.FullName}.{property.Name} raises PropertyChanged");
+            }
+        }
     }
 
     public override IEnumerable<string> GetAssembliesForScanning()
     {
         yield break;
+    }
+
+    private bool ImplementsReactiveObject(TypeDefinition type)
+    {
+        for (var current = type; current != null; current = current.BaseType?.Resolve())
+        {
+            if (current.Interfaces.Any(i => i.InterfaceType.FullName == "ReactiveUI.IReactiveObject"))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    private MethodReference FindRaiseAndSetIfChanged()
+    {
+        var reactiveUi = ModuleDefinition.AssemblyReferences.FirstOrDefault(r => r.Name == "ReactiveUI")
+            ?? throw new WeavingException("[Reactive] is used, but the assembly does not reference ReactiveUI");
+        var extensions = ModuleDefinition.AssemblyResolver.Resolve(reactiveUi).MainModule.GetType("ReactiveUI.IReactiveObjectExtensions");
+        var method = extensions.Methods.Single(m => m.Name == "RaiseAndSetIfChanged" && m.Parameters.Count == 4);
+        return ModuleDefinition.ImportReference(method);
+    }
+
+    private static void WeaveSetter(TypeDefinition type, PropertyDefinition property, FieldDefinition field, MethodReference raiseAndSetIfChanged)
+    {
+        // Inside a generic class the field and `this` are those of the class over its own type parameters.
+        TypeReference self = type;
+        FieldReference backingField = field;
+        if (type.HasGenericParameters)
+        {
+            var instance = new GenericInstanceType(type);
+            foreach (var parameter in type.GenericParameters)
+            {
+                instance.GenericArguments.Add(parameter);
+            }
+            self = instance;
+            backingField = new FieldReference(field.Name, field.FieldType, instance);
+        }
+
+        var call = new GenericInstanceMethod(raiseAndSetIfChanged);
+        call.GenericArguments.Add(self);
+        call.GenericArguments.Add(property.PropertyType);
+
+        var setter = property.SetMethod;
+        setter.Body.Instructions.Clear();
+        setter.Body.Variables.Clear();
+        setter.Body.ExceptionHandlers.Clear();
+        setter.DebugInformation.SequencePoints.Clear();
+
+        var il = setter.Body.GetILProcessor();
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldflda, backingField);
+        il.Emit(OpCodes.Ldarg_1);
+        il.Emit(OpCodes.Ldstr, property.Name);
+        il.Emit(OpCodes.Call, call);
+        il.Emit(OpCodes.Pop);
+        il.Emit(OpCodes.Ret);
     }
 }
