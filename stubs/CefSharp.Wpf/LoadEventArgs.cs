@@ -1,0 +1,25 @@
+// Stand-in for CefSharp (not served): the load events' arguments.
+using System;
+
+namespace CefSharp
+{
+    public class LoadingStateChangedEventArgs : EventArgs
+    {
+        public LoadingStateChangedEventArgs(bool isLoading)
+        {
+            IsLoading = isLoading;
+        }
+
+        public bool IsLoading { get; }
+    }
+
+    public class FrameLoadEndEventArgs : EventArgs
+    {
+        public FrameLoadEndEventArgs(string url)
+        {
+            Url = url;
+        }
+
+        public string Url { get; }
+    }
+}
