@@ -349,7 +349,7 @@ namespace PrinoVan.Service.UploadServiceHelper
 				if (!uploadSetting.UseTimestampToFindNewFiles)
 				{
 					// Set file to non-archive
-					fileInfo.SetIsArchive(false);
+					MiscUtils.SetIsArchive(fileInfo, false);
 				}
 				return new FileHandleResult(false, false);
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using PrinoVan.Enums;
 using PrinoVan.IoCHelper;
 using PrinoVan.Utils;
 

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
+using PrinoVan.Enums;
 using PrinoVan.Model.TcpPrinterConfig;
 
 namespace PrinoVan.Service.TcpPrinterService.Lpr
@@ -74,7 +75,7 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
                         if (upload)
                         {
                             LprPrintJob job = connectionState.PrintJob;
-                            await TcpPrinterService.SaveAndUpload(job.FileName ?? job.SourceFileName ?? TcpPrinterService.GetRandomFileName(), new MemoryStream(job.Data), job);
+                            await TcpPrinterService.SaveAndUpload(job.FileName ?? job.SourceFileName ?? TcpPrinterService.GetRandomFileName(), new MemoryStream(job.Data), job, null);
                         }
                     }
                     else

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using PrinoVan.Enums;
 
 namespace PrinoVan.Service.TcpPrinterService.Lpr
 {
