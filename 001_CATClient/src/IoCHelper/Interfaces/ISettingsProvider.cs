@@ -1,0 +1,10 @@
+using DynamicData;
+using PrinoVan.Model;
+
+namespace PrinoVan.IoCHelper.Interfaces
+{
+    public interface ISettingsProvider<TSetting> where TSetting : Setting<TSetting>
+    {
+        SourceList<TSetting> Instances { get; }
+    }
+}
