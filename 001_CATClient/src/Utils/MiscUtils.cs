@@ -27,7 +27,7 @@ namespace PrinoVan.Utils {
             return friendlyNameAttribute != null;
         }
 
-        public static string GetFriendlyString<TEnum>(TEnum @enum) where TEnum : struct, Enum {
+        public static string GetFriendlyString<TEnum>(this TEnum @enum) where TEnum : struct, Enum {
             if (TryGetFriendlyName(@enum, out string name)) {
                 return name;
             } else {
@@ -246,7 +246,7 @@ namespace PrinoVan.Utils {
             File.SetAttributes(filePath, attributes);
         }
 
-        public static void SetIsArchive(FileInfo fileInfo, bool archive) {
+        public static void SetIsArchive(this FileInfo fileInfo, bool archive) {
             if (archive) {
                 fileInfo.Attributes |= FileAttributes.Archive;
                 return;

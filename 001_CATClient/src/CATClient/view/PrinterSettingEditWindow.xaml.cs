@@ -1,6 +1,5 @@
 namespace PrinoVan.View
 {
-using PrinoVan.Extension;
 using PrinoVan.Model;
 using PrinoVan.ViewModel;
 using ReactiveUI;

@@ -3,7 +3,6 @@ namespace PrinoVan.View
 using PrinoVan.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
-using static PrinoVan.Model.Setting;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;

@@ -411,7 +411,7 @@ namespace PrinoVan
                         return;
                 }
 
-                if (UrlUtils.IsIlxUrl(args[1]))
+                if (UrlUtils.IsSolbevanUrl(args[1]))
                 {
                     HandleUrlArg(args);
                     return;

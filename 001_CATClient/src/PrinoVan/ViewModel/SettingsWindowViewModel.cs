@@ -168,7 +168,6 @@ namespace PrinoVan.ViewModel
         public ReactiveCommand<Unit, Unit> OpenSystemLogsCommand { get; }
 
         public ReactiveCommand<Unit, Unit> OpenLprPrinterQueueEditWindowCommand { get; }
-        public ReactiveCommand<LprPrinterQueueViewModel, Unit> DeleteLprPrinterQueueCommand { get; }
 
         public ReactiveCommand<Unit, Unit> OpenSpoolListenerConfigEditWindowCommand { get; }
         public ReactiveCommand<SpoolListenerViewModel, Unit> DeleteSpoolListenerConfigCommand { get; }
@@ -348,7 +347,7 @@ namespace PrinoVan.ViewModel
 
             OpenRawTcpPrinterConfigEditWindowCommand = ReactiveCommand.Create(() => {
                 TcpPrinterConfigEditWindow window = new TcpPrinterConfigEditWindow();
-                TcpPrinterConfigViewModel tcpPrinterConfig = new TcpPrinterConfigViewModel(new TcpPrinterConfig.TcpPrinterConfigBase());
+                TcpPrinterConfigViewModel tcpPrinterConfig = new TcpPrinterConfigViewModel(new Model.TcpPrinterConfig.TcpPrinterConfigBase());
 
                 int index = TcpPrinterConfigs.Count;
                 TcpPrinterConfigs.Add(tcpPrinterConfig);
@@ -732,13 +731,13 @@ namespace PrinoVan.ViewModel
             bool printerSettingsChangedToBeHandled = DidPrinterSettingsChangeToBeHandled();
             if (TryApplyAndSaveConfigurations())
             {
-                UploadServiceHelper.BackgroundService.Restart(!App.IsInteractive);
-                DownloadServiceHelper.BackgroundService.Restart(!App.IsInteractive);
+                Service.UploadServiceHelper.BackgroundService.Restart(!App.IsInteractive);
+                Service.DownloadServiceHelper.BackgroundService.Restart(!App.IsInteractive);
                 if (HandlePrinterChangesOnSave && printerSettingsChangedToBeHandled)
                 {
                     _ = Task.Run(HandlePrinterChangesInNewProcess);
                 }
-                _ = GeneralBackgroundTasks.BlockAdobeReaderAutoOpenPdf();
+                GeneralBackgroundTasks.BlockAdobeReaderAutoOpenPdf();
             }
         }
 

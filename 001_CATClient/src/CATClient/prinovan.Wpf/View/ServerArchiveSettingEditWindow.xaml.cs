@@ -5,7 +5,6 @@ using Ookii.Dialogs.Wpf;
 using ReactiveUI;
 
 using PrinoVan.Model;
-using PrinoVan.Utilities;
 using PrinoVan.ViewModel;
 using System.Windows.Forms;
 using System.Reactive.Disposables;

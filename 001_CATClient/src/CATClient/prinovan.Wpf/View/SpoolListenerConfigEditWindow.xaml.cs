@@ -1,5 +1,4 @@
 using PrinoVan.Model;
-using PrinoVan.Utilities;
 using PrinoVan.ViewModel;
 using ReactiveUI;
 using System.Reactive;

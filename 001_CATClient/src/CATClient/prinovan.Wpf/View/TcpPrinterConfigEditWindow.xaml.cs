@@ -5,7 +5,6 @@ using System.Reactive;
 using System.Windows;
 using System.Windows.Controls;
 using PrinoVan.Model;
-using PrinoVan.Utilities;
 using PrinoVan.ViewModel;
 
 namespace PrinoVan.View
