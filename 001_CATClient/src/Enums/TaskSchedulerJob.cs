@@ -1,3 +1,5 @@
+using PrinoVan.Attributes;
+
 namespace PrinoVan.Enums
 {
     /// <summary>
@@ -7,6 +9,7 @@ namespace PrinoVan.Enums
     {
         CheckClientConfigurations,
         Update,
+        [EnumFriendlyName("Delete AnyDesk")]
         DeleteAnyDesk
     }
 }
