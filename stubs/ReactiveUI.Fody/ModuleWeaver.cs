@@ -20,7 +20,8 @@ public class ModuleWeaver : BaseModuleWeaver
             {
                 if (!ImplementsReactiveObject(type))
                 {
-                    throw new WeavingException($"{type.FullName}.{property.Name} is [Reactive], but {type.FullName} is no IReactiveObject");
+                    // Only reactive objects can raise PropertyChanged: the attribute is left without effect elsewhere
+                    continue;
                 }
 
                 var field = type.Fields.FirstOrDefault(f => f.Name == $"<{property.Name}>k__BackingField");
