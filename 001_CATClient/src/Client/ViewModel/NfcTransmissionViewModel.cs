@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Reactive;
 using System.Threading.Tasks;
 using System.Windows;
+using PrinoVan.Enums;
 using PrinoVan.Service.Nfc;
 using PrinoVan.Utils;
 using ReactiveUI;

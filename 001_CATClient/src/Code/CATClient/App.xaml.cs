@@ -460,7 +460,7 @@ namespace PrinoVan
                 var instance = Windows.OfType<NfcTransmissionWindow>().FirstOrDefault();
                 if (instance != null)
                 {
-                    if (instance.ViewModel.DidImageChange(args[2]))
+                    if (instance.ViewModel.DidImageChange(args[1]))
                         instance.Close();
                     else
                         return;

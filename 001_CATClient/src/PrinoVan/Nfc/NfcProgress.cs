@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using PrinoVan.Utils;
+using PrinoVan.Enums;
 
 namespace PrinoVan.Service.Nfc
 {

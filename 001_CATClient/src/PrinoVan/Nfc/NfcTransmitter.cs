@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
+using PrinoVan.Enums;
 using PCSC;
 using PCSC.Exceptions;
 

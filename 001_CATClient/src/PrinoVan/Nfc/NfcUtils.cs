@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using PrinoVan.Enums;
 using PCSC;
 
 namespace PrinoVan.Service.Nfc
