@@ -1,3 +1,5 @@
+using PrinoVan.Attributes;
+
 // DownloadSettingEditWindowViewModel names this enum as ViewModel.ConnectionStatus, so it stands in that namespace.
 namespace PrinoVan.ViewModel
 {
@@ -7,9 +9,11 @@ namespace PrinoVan.ViewModel
     public enum ConnectionStatus
     {
         Unknown,
+        [EnumFriendlyName("Trying to connect...")]
         TryingToConnect,
         ConnectionSucceeded,
         ConnectionFailed,
+        [EnumFriendlyName("Connection failed: model doesn't exist")]
         ConnectionFailedModelDoesntExist,
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reactive;
-using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -89,12 +88,18 @@ namespace PrinoVan.ViewModel
                         return;
                     }
                     Topmost = false;
-                    bool? result = new PrinterSettingEditWindow().ShowDialog(CurrentPrinterSetting, Setting<PrinterSetting>.Instances);
+                    var printerSetting = CurrentPrinterSetting;
+                    bool? result = new PrinterSettingEditWindow().ShowDialog(printerSetting, Setting<PrinterSetting>.Instances);
                     Topmost = true;
                     if (result == true)
                     {
                         Setting<PrinterSetting>.Save();
                         StartNavigation();
+                    }
+                    else
+                    {
+                        // Closed without OK: keep the values from before editing
+                        printerSetting.CancelEdit();
                     }
                 },
                 this.WhenAnyValue(x => x.CurrentPrinterSetting, x => x.IsChoosingPrinter, (p, c) => p is not null && !c));
@@ -219,6 +224,8 @@ namespace PrinoVan.ViewModel
             }
             catch (Exception ex)
             {
+                // Not uploaded: reloading the upload page (F5) tries again
+                _uploadedFromAddress = null;
                 Debug.WriteLine($"Error uploading: {filePath}: {ex}");
                 MessageBox.Show(ex.Message, "Error uploading", MessageBoxButton.OK, MessageBoxImage.Error);
             }
