@@ -411,7 +411,7 @@ namespace PrinoVan
                         return;
                 }
 
-                if (UrlUtils.IsIlxUrl(args[1]))
+                if (UrlUtils.IsSolbevanUrl(args[1]))
                 {
                     HandleUrlArg(args);
                     return;
@@ -460,7 +460,7 @@ namespace PrinoVan
                 var instance = Windows.OfType<NfcTransmissionWindow>().FirstOrDefault();
                 if (instance != null)
                 {
-                    if (instance.ViewModel.DidImageChange(args[2]))
+                    if (instance.ViewModel.DidImageChange(args[1]))
                         instance.Close();
                     else
                         return;
