@@ -349,7 +349,7 @@ namespace PrinoVan.Service.UploadServiceHelper
 				if (!uploadSetting.UseTimestampToFindNewFiles)
 				{
 					// Set file to non-archive
-					MiscUtils.SetIsArchive(fileInfo, false);
+					fileInfo.SetIsArchive(false);
 				}
 				return new FileHandleResult(false, false);
 			}
