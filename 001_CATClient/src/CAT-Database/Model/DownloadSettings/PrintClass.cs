@@ -54,7 +54,7 @@ namespace PrinoVan.Service.DownloadServiceHelper
 
                     if (downloadSetting.CurrentOldest > now - downloadSetting.ArchiveAfterTimeSpan)
                     {
-                        downloadSetting.CurrentOldest = now;
+                        downloadSetting.CurrentOldest = now - downloadSetting.ArchiveAfterTimeSpan;
                         break;
                     }
 

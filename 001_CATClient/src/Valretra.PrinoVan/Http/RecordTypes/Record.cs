@@ -76,11 +76,11 @@ namespace PrinoVan.Service.DownloadServiceHelper.API.RecordTypes
                         if (property.Value is JArray)
                         {
                             var tempField = new Many2OneField(property.Value);
-                            record.Add(field.Name, (Value: property.Value, ToStringValue: tempField.DisplayName, InternalValue: tempField.Id));
+                            record.Add(field.Name, tempField);
                         }
                         else
                         {
-                            record.Add(field.Name, (Value: property.Value, ToStringValue: "", InternalValue: (int)property.Value));
+                            record.Add(field.Name, new Many2OneField(property.Value));
                         }
 
                         break;

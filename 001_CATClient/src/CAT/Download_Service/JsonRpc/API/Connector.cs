@@ -23,7 +23,7 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
 
         internal const string LoginUrlParams = "web/session/authenticate";
         internal const string CallMethodUrlParams = "web/dataset/call_kw";
-        internal const string GetAttachmentFileUrlParams = "web/content/";
+        internal const string GetAttachmentFileUrlParams = "web/content";
         private static readonly TimeSpan DifferenceLastNextDateTime = TimeSpan.FromDays(10);
 
         private static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars();
