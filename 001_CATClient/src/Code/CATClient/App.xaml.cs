@@ -734,7 +734,7 @@ namespace PrinoVan
                     || (args[args.Length - 1] == CHROMIUM_EXTENSION_URL)
                     || (args[1] == CHROMIUM_EXTENSION_URL)
                     || (args[args.Length - 1] == CHROMIUM_WEBSTORE_EXTENSION_URL))
-                    || ((args[1] == CHROMIUM_WEBSTORE_EXTENSION_URL)))
+                    || ((args.Length >= 2 && args[1] == CHROMIUM_WEBSTORE_EXTENSION_URL)))
             {
                 // If ^ this manifest file we are handling a browser extension
 
