@@ -153,7 +153,7 @@ namespace PrinoVan.Service.TcpPrinterService
         {
             using (var printStream = new RawPrintStream(incoming, config))
             {
-                var filePath = Path.Combine(OutputDirectory, GetRandomFileName() + ".prt");
+                var filePath = GetRandomFileName();
                 await SaveAndUpload(filePath, printStream, null, config);
             }
         }
