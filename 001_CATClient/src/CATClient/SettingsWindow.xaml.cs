@@ -141,6 +141,9 @@ namespace PrinoVan
                 this.OneWayBind(ViewModel, vm => vm.ShowSpoolListenerConfigs,
                         v => v.spoolListenerConfigsPanel.Visibility, x => x ? Visibility.Visible : Visibility.Collapsed)
                     .DisposeWith(disposables);
+                this.Bind(ViewModel, vm => vm.IsAutostartEnabled,
+                        v => v.autostartCheckBox.IsChecked)
+                    .DisposeWith(disposables);
                 this.Bind(ViewModel, vm => vm.HandlePrinterChangesOnSave,
                         v => v.handlePrinterChangesOnSaveCheckBox.IsChecked)
                     .DisposeWith(disposables);

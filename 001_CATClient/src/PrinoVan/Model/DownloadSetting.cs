@@ -162,6 +162,7 @@ namespace PrinoVan.Model
       [JsonIgnore] public bool ArchiveImmediately {
          get => ArchiveAfterTimeSpan == default || ArchiveAfterTimeSpan == TimeBetweenUploadAndDownload;
          set {
+            if(value == ArchiveImmediately) return; // Clone / CancelEdit set it after ArchiveAfterTimeSpan
             ArchiveAfterTimeSpan = value ? TimeBetweenUploadAndDownload : TimeSpan.FromDays(365);
             this.RaisePropertyChanged();
          }
