@@ -54,7 +54,10 @@ using System.Reactive.Linq;
         public bool? ShowDialog(PrinterSetting printerSetting, DynamicData.SourceList<PrinterSetting> printerSettings)
         {
             ViewModel.BeginEdit(printerSetting, printerSettings);
-            return this.ShowDialog();
+            var result = this.ShowDialog();
+            // Closed without OK: the setting keeps its values from before editing (and is saved again)
+            printerSetting.CancelEdit();
+            return result;
         }
     }
 }

@@ -47,7 +47,10 @@ namespace PrinoVan.View
         public bool? ShowDialog(ServerArchiveSetting serverArchiveSetting)
         {
             ViewModel.BeginEdit(serverArchiveSetting);
-            return base.ShowDialog();
+            var result = base.ShowDialog();
+            // Closed without OK: the setting keeps its values from before editing (and is saved again)
+            serverArchiveSetting.CancelEdit();
+            return result;
         }
     }
 }
