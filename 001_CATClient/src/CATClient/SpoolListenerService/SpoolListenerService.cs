@@ -1,19 +1,16 @@
 using PrinoVan.IoCHelper;
 using PrinoVan.Model;
-using PrinoVan.Service.UploadServiceHelper;
 using PrinoVan.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
 using System.Printing;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -161,7 +158,7 @@ namespace PrinoVan.Service.SpoolListenerService
 
         private static void TakePrintJob(PrintSystemJobInfo job, SpoolListenerConfig config)
         {
-            var fileName = string.IsNullOrWhiteSpace(job.Name) ? GetRandomFileName() : job.Name;
+            var fileName = string.IsNullOrWhiteSpace(job.Name) ? TcpPrinterService.TcpPrinterService.GetRandomFileName() : job.Name;
             var filePath = MiscUtils.GetFileNameWithCounter(Path.Combine(OutputDirectory, fileName + ".prt"));
 
             lock (_currentlyHandledFiles)
@@ -220,7 +217,7 @@ namespace PrinoVan.Service.SpoolListenerService
         {
             try
             {
-                if (!await UploadFile(filePath, interfaceToken))
+                if (!await TcpPrinterService.TcpPrinterService.UploadFile(filePath, interfaceToken))
                     AddFileToFailedUploads(filePath, interfaceToken);
             }
             catch (Exception ex)
@@ -236,32 +233,6 @@ namespace PrinoVan.Service.SpoolListenerService
                     Debug.WriteLine("Removed file from currently handled: " + filePath);
                 }
             }
-        }
-
-        private static async Task<bool> UploadFile(string filePath, string interfaceToken, bool isReupload = false)
-        {
-            var uploadText = isReupload ? "Reupload" : "Upload";
-
-            if (!await UploadService.CheckAuth(interfaceToken))
-            {
-                Debug.WriteLine("Interface-Token is invalid.");
-                return false;
-            }
-
-            var uri = UploadService.GetOdooUri(interfaceToken, UploadService.URL_POSTFIX_UPLOAD);
-            Debug.WriteLine($"{uploadText}ing. FilePath: {filePath}");
-
-            var resultUri = await UploadService.UploadFile(filePath, uri);
-
-            if (resultUri != null && Regex.IsMatch(resultUri.ToString(), UploadService.URL_PATTERN_DONE))
-            {
-                File.Delete(filePath);
-                Debug.WriteLine($"{uploadText} done: {filePath}");
-                return true;
-            }
-
-            Debug.WriteLine($"Error {uploadText}ing: {filePath}, {resultUri}");
-            return false;
         }
 
         private static async Task RetryFailedUploads(CancellationToken ct)
@@ -292,7 +263,7 @@ namespace PrinoVan.Service.SpoolListenerService
 
                         var interfaceToken = File.ReadAllText(failedUploadFileName);
 
-                        if (await UploadFile(file, interfaceToken, true))
+                        if (await TcpPrinterService.TcpPrinterService.UploadFile(file, interfaceToken, true))
                             File.Delete(failedUploadFileName);
                     }
                 }
@@ -313,11 +284,6 @@ namespace PrinoVan.Service.SpoolListenerService
 
             File.WriteAllText(filePathInFailedUploads, interfaceToken);
             Debug.WriteLine($"Added file to failed uploads: {filePathInFailedUploads}");
-        }
-
-        private static string GetRandomFileName()
-        {
-            return $"{DateTime.Now.ToString("yyyy-MM-dd.HH.mm.ss.", CultureInfo.InvariantCulture)}{Guid.NewGuid()}";
         }
 
         protected override void OnStop()

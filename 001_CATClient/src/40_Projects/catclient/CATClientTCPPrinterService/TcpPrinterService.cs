@@ -229,7 +229,7 @@ namespace PrinoVan.Service.TcpPrinterService
             return await UploadFile(filePath, interfaceToken);
         }
 
-        private static async Task<bool> UploadFile(string filePath, string interfaceToken, bool isReupload = false)
+        internal static async Task<bool> UploadFile(string filePath, string interfaceToken, bool isReupload = false)
         {
             var uploadText = isReupload ? "Reupload" : "Upload";
 
