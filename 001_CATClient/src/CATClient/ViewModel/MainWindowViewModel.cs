@@ -88,18 +88,12 @@ namespace PrinoVan.ViewModel
                         return;
                     }
                     Topmost = false;
-                    var printerSetting = CurrentPrinterSetting;
-                    bool? result = new PrinterSettingEditWindow().ShowDialog(printerSetting, Setting<PrinterSetting>.Instances);
+                    bool? result = new PrinterSettingEditWindow().ShowDialog(CurrentPrinterSetting, Setting<PrinterSetting>.Instances);
                     Topmost = true;
                     if (result == true)
                     {
                         Setting<PrinterSetting>.Save();
                         StartNavigation();
-                    }
-                    else
-                    {
-                        // Closed without OK: keep the values from before editing
-                        printerSetting.CancelEdit();
                     }
                 },
                 this.WhenAnyValue(x => x.CurrentPrinterSetting, x => x.IsChoosingPrinter, (p, c) => p is not null && !c));
