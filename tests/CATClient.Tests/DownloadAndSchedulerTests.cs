@@ -165,13 +165,6 @@ namespace CATClient.Tests
 
         // ---- Configuration download with the config token ----
 
-        sealed class SystemConfigurationHolder : IConfigurationProvider<SystemConfiguration>
-        {
-            public SystemConfiguration Instance { get; set; }
-            public void Save() { }
-            public void Change(SystemConfiguration configuration) => Instance = configuration;
-        }
-
         /// <summary>The real file system, with the program data folder moved into the test's folder.</summary>
         sealed class RedirectedFileSystem : IFileProvider, IDirectoryProvider
         {
@@ -202,10 +195,8 @@ namespace CATClient.Tests
         {
             using var server = new LoopbackHttpServer();
             IoC.HttpClient = new PrinoVan.IoCHelper.Providers.HttpClient();
-            IoC.SystemConfigurationProvider = new SystemConfigurationHolder
-            {
-                Instance = new SystemConfiguration { ServerSchemeHost = server.BaseUrl.TrimEnd('/'), ConfigToken = "tok123" }
-            };
+            IoC.SystemConfigurationProvider = new MemoryProvider<SystemConfiguration>(
+                new SystemConfiguration { ServerSchemeHost = server.BaseUrl.TrimEnd('/'), ConfigToken = "tok123" });
             var files = new RedirectedFileSystem(_temp);
             IoC.FileProvider = files;
             IoC.DirectoryProvider = files;

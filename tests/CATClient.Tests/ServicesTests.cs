@@ -42,13 +42,6 @@ namespace CATClient.Tests
         readonly string _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         readonly IConfigurationProvider<Configuration> _configurationProvider = IoC.ConfigurationProvider;
 
-        sealed class TestConfigurationProvider : IConfigurationProvider<Configuration>
-        {
-            public Configuration Instance { get; set; } = new Configuration();
-            public void Save() { }
-            public void Change(Configuration configuration) => Instance = configuration;
-        }
-
         public ServicesTests()
         {
             _src = Directory.CreateDirectory(Path.Combine(_root, "src")).FullName;
@@ -202,7 +195,7 @@ namespace CATClient.Tests
 
         TcpPrinterConfigBase UseTcpPrinterConfigs(params TcpPrinterConfigBase[] configs)
         {
-            IoC.ConfigurationProvider = new TestConfigurationProvider();
+            IoC.ConfigurationProvider = new MemoryProvider<Configuration>(new Configuration());
             IoC.ConfigurationProvider.Instance.TcpPrinterConfigs.AddRange(configs);
             Directory.CreateDirectory(TcpOutput); // as TcpPrinterService.OnStart does
             return configs[0];

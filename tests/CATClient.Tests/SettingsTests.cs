@@ -60,16 +60,6 @@ namespace CATClient.Tests
             Setting<ServerArchiveSetting>.Instances.Clear();
         }
 
-        /// <summary>The configuration the program would read from disk, held in memory (Save writes nothing).</summary>
-        private class MemoryProvider<T> : IConfigurationProvider<T>
-        {
-            public MemoryProvider(T instance) { Instance = instance; }
-            public T Instance { get; set; }
-            public int Saves { get; private set; }
-            public void Save() => Saves++;
-            public void Change(T configuration) { Instance = configuration; Save(); }
-        }
-
         private string NewFolder(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
 
         [Fact]

@@ -19,16 +19,6 @@ namespace CATClient.Tests
     /// /doesSpoolListenerConfigExist, and the start's settings migration and config-token cleanup.</summary>
     public class StartModesTests : IDisposable
     {
-        /// <summary>A configuration held in memory; counts saves.</summary>
-        public class MemoryProvider<T> : IConfigurationProvider<T>
-        {
-            public MemoryProvider(T instance) => Instance = instance;
-            public T Instance { get; set; }
-            public int Saves { get; private set; }
-            public void Save() => Saves++;
-            public void Change(T configuration) { Instance = configuration; Save(); }
-        }
-
         readonly IConfigurationProvider<SystemConfiguration> _systemProviderBefore = IoC.SystemConfigurationProvider;
         readonly IConfigurationProvider<Configuration> _providerBefore = IoC.ConfigurationProvider;
         readonly MemoryProvider<SystemConfiguration> _system = new MemoryProvider<SystemConfiguration>(new SystemConfiguration());
