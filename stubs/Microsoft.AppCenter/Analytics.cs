@@ -1,7 +1,5 @@
-// Stand-in for Microsoft.AppCenter.Analytics (not served): events are written to Debug, nothing is sent.
+// Stand-in for Microsoft.AppCenter.Analytics (not served), a telemetry service (plain stand-in): sends and writes nothing.
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
 
 namespace Microsoft.AppCenter.Analytics
 {
@@ -9,8 +7,6 @@ namespace Microsoft.AppCenter.Analytics
     {
         public static void TrackEvent(string name, IDictionary<string, string> properties = null)
         {
-            var values = properties == null ? "" : string.Join(", ", properties.Select(p => $"{p.Key}={p.Value}"));
-            Debug.WriteLine($"[AppCenter] Event {name}: {values}");
         }
     }
 }

@@ -1,8 +1,5 @@
-// Stand-in for Microsoft.AppCenter (not served): a telemetry service; this writes to Debug and sends nothing.
-// Every line carries "[AppCenter]", which CATClient's AppCenterTraceListener skips, so its own lines don't loop back.
+// Stand-in for Microsoft.AppCenter (not served), a telemetry service (plain stand-in): sends and writes nothing.
 using System;
-using System.Diagnostics;
-using System.Linq;
 
 namespace Microsoft.AppCenter
 {
@@ -13,12 +10,10 @@ namespace Microsoft.AppCenter
         public static void Start(string appSecret, params Type[] services)
         {
             Configured = true;
-            Debug.WriteLine($"[AppCenter] Started (stand-in, nothing is sent) with {string.Join(", ", services.Select(s => s.Name))}");
         }
 
         public static void SetUserId(string userId)
         {
-            Debug.WriteLine($"[AppCenter] User id: {userId}");
         }
     }
 }

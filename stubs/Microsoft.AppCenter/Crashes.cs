@@ -1,6 +1,5 @@
-// Stand-in for Microsoft.AppCenter.Crashes (not served): errors are written to Debug, nothing is sent.
+// Stand-in for Microsoft.AppCenter.Crashes (not served), a telemetry service (plain stand-in): sends and writes nothing.
 using System;
-using System.Diagnostics;
 
 namespace Microsoft.AppCenter.Crashes
 {
@@ -8,7 +7,6 @@ namespace Microsoft.AppCenter.Crashes
     {
         public static void TrackError(Exception exception)
         {
-            Debug.WriteLine($"[AppCenter] Error: {exception}");
         }
     }
 }

@@ -234,7 +234,8 @@ namespace CATClient.Tests
         {
             UseTcpPrinterConfigs(new LprTcpPrinterConfig { QueueName = "other", InterfaceToken = "tok-other" },
                 new LprTcpPrinterConfig { QueueName = "lp1", InterfaceToken = "tok-lp1" });
-            var name = "report-" + Guid.NewGuid().ToString("N") + ".pdf";
+            var id = Guid.NewGuid().ToString("N");
+            var name = $"Q1/Q2 report-{id}.pdf"; // a job name that a file name can't hold as it is
             var control = Encoding.ASCII.GetBytes($"Hclienthost\nPuser\nJjob\nN{name}\nldfA001clienthost\n");
             var data = Encoding.ASCII.GetBytes("%PDF-1.4 print data\n\0 with a zero byte");
             var before = Directory.GetFiles(TcpOutput);
@@ -257,7 +258,7 @@ namespace CATClient.Tests
             }
 
             var file = Assert.Single(NewTcpFiles(before));
-            Assert.Equal(name + ".prt", Path.GetFileName(file));
+            Assert.Equal($"Q1_Q2 report-{id}.pdf.prt", Path.GetFileName(file));
             Assert.Equal(data, File.ReadAllBytes(file));
             Assert.Equal("tok-lp1", File.ReadAllText(Path.Combine(TcpFailed, Path.GetFileName(file))));
         }

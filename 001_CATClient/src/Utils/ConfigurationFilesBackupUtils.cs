@@ -33,6 +33,8 @@ namespace PrinoVan.Utils
                 string backupPath = Path.Combine(backupFolder, $"{Path.GetFileName(path)}.{timestamp}{BACKUP_EXTENSION}");
                 File.Copy(path, backupPath, true);
                 MiscUtils.GiveEveryoneFullAccessToFile(backupPath);
+                // Each backup folder (ProgramData's and the user's) is kept at the limit as backups are written into it
+                CleanupBackups(Path.GetDirectoryName(path));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {

@@ -159,7 +159,7 @@ namespace PrinoVan.Service.SpoolListenerService
         private static void TakePrintJob(PrintSystemJobInfo job, SpoolListenerConfig config)
         {
             var fileName = string.IsNullOrWhiteSpace(job.Name) ? TcpPrinterService.TcpPrinterService.GetRandomFileName() : job.Name;
-            var filePath = MiscUtils.GetFileNameWithCounter(Path.Combine(OutputDirectory, fileName + ".prt"));
+            var filePath = MiscUtils.GetFileNameWithCounter(Path.Combine(OutputDirectory, MiscUtils.ReplaceInvalidFileNameChars(fileName) + ".prt"));
 
             lock (_currentlyHandledFiles)
             {

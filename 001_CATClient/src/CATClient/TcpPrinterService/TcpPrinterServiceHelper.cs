@@ -20,7 +20,7 @@ namespace PrinoVan.Service.TcpPrinterService
             App.CloseLauncher();
             if (arg2 != null && arg2.StartsWith("start="))
             {
-                var result = StartSC("config CATClientTCPPrinterService " + arg2, "configure the start type of the");
+                var result = StartSC("config CATClientTCPPrinterService " + arg2.Replace("start=", "start= "), "configure the start type of the");
                 if (result != 0)
                     return result;
             }
@@ -45,7 +45,7 @@ namespace PrinoVan.Service.TcpPrinterService
         {
             return StartMultipleSCs(
                 true,
-                $"create CATClientTCPPrinterService start=delayed-auto DisplayName= \"CAT Client TCP Printer Service\" binPath= \"{Process.GetCurrentProcess().MainModule.FileName} /tcpPrinterService /r\"", "install",
+                $"create CATClientTCPPrinterService start= delayed-auto DisplayName= \"CAT Client TCP Printer Service\" binPath= \"{Process.GetCurrentProcess().MainModule.FileName} /tcpPrinterService /r\"", "install",
                 "description CATClientTCPPrinterService \"CAT TCP Printer Service. Support: support@bravera.de\"", "change the description of the",
                 $"start CATClientTCPPrinterService", "start");
         }

@@ -39,6 +39,11 @@ namespace PrinoVan.ViewModel
         private string _uploadedWithInterfaceToken;
         private Uri _uploadResultUri;
 
+        // The document of this print window, taken when it opens: App sets them anew for the next print window
+        private readonly string _printingFilePath = App.PrintingFilePath;
+        private readonly string _printingSourceUrl = App.PrintingSourceUrl;
+        private readonly string _printingReferrerUrl = App.PrintingReferrerUrl;
+
         private PrinterSetting m_currentPrinterSetting;
         public PrinterSetting CurrentPrinterSetting { get => m_currentPrinterSetting; private set => this.RaiseAndSetIfChanged(ref m_currentPrinterSetting, value); }
 
@@ -55,7 +60,7 @@ namespace PrinoVan.ViewModel
         public bool Topmost { get => m_topmost; set => this.RaiseAndSetIfChanged(ref m_topmost, value); }
 
         public ReactiveCommand<string, Unit> ChoosePrinterCommand { get; }
-        public ReactiveCommand<Unit, Unit> OpenPrinterSettingsCommand { get; }
+        public ICommand OpenPrinterSettingsCommand { get; }
 
         public Action<Uri> NavigateAction { get; set; }
         public Action<bool> CloseWindowAction { get; set; }
@@ -76,7 +81,6 @@ namespace PrinoVan.ViewModel
                 }
                 Debug.WriteLine($"Printer chosen: \"{printerName}\"");
                 CurrentPrinterSetting = printerSetting;
-                App.CurrentPrinterSetting = printerSetting;
                 IsChoosingPrinter = false;
             });
 
@@ -139,7 +143,6 @@ namespace PrinoVan.ViewModel
                 IsChoosingPrinter = true;
             }
             CurrentPrinterSetting = printerSetting;
-            App.CurrentPrinterSetting = printerSetting;
         }
 
         public void StartNavigation()
@@ -158,7 +161,7 @@ namespace PrinoVan.ViewModel
                 return;
             }
 
-            Debug.WriteLine($"Printing \"{App.PrintingFilePath}\" with printer \"{CurrentPrinterSetting.Name}\"");
+            Debug.WriteLine($"Printing \"{_printingFilePath}\" with printer \"{CurrentPrinterSetting.Name}\"");
             _uploadedFromAddress = null;
             _uploadResultUri = null;
             SetPrintStep(PRINT_STEP_START_PAGE);
@@ -196,7 +199,7 @@ namespace PrinoVan.ViewModel
 
         private async Task UploadFile(string uploadAddress)
         {
-            string filePath = App.PrintingFilePath;
+            string filePath = _printingFilePath;
             string interfaceToken = CurrentPrinterSetting?.InterfaceToken;
             _isUploading = true;
             _uploadedFromAddress = uploadAddress;
@@ -205,11 +208,10 @@ namespace PrinoVan.ViewModel
             try
             {
                 Debug.WriteLine($"Uploading \"{filePath}\" to {uploadAddress}");
-                var resultUri = await UploadService.UploadFile(filePath, new Uri(uploadAddress), null, App.PrintingSourceUrl, App.PrintingReferrerUrl);
+                var resultUri = await UploadService.UploadFile(filePath, new Uri(uploadAddress), null, _printingSourceUrl, _printingReferrerUrl);
                 if (resultUri is null)
                 {
-                    Debug.WriteLine($"Error uploading: {filePath}, the server gave no answer page");
-                    return;
+                    throw new Exception("The server gave no answer page");
                 }
                 _uploadResultUri = resultUri;
                 _uploadedWithInterfaceToken = interfaceToken;
@@ -241,7 +243,7 @@ namespace PrinoVan.ViewModel
         private void PrintOnRelayPrinter()
         {
             var printerSetting = CurrentPrinterSetting;
-            string filePath = App.PrintingFilePath;
+            string filePath = _printingFilePath;
             if (printerSetting is null || !printerSetting.PrintOnUpload || string.IsNullOrWhiteSpace(printerSetting.RelayPrinter) || filePath is null)
             {
                 return;

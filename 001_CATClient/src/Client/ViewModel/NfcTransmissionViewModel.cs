@@ -80,7 +80,7 @@ namespace PrinoVan.ViewModel
             RefreshReaders = ReactiveCommand.Create(RefreshReadersImpl);
             RefreshReadersImpl();
 
-            Retransmit = ReactiveCommand.Create(() => _transmitter.ResetAlreadyTransmittedEPapers());
+            Retransmit = ReactiveCommand.Create(() => _transmitter?.ResetAlreadyTransmittedEPapers());
         }
 
         private void RefreshReadersImpl()
@@ -214,7 +214,7 @@ namespace PrinoVan.ViewModel
         {
             DeleteImageFile();
             NfcConnector.CancelWait();
-            _transmitter!.Cancel();
+            _transmitter?.Cancel();
         }
 
         public bool DidImageChange(string newUrl)

@@ -99,11 +99,6 @@ namespace PrinoVan.Model.TcpPrinterConfig
             _editableOriginalState = Clone();
         }
 
-        public void EndEdit()
-        {
-            _editableOriginalState = null;
-        }
-
         public void CancelEdit()
         {
             InterfaceToken = _editableOriginalState.InterfaceToken;

@@ -144,6 +144,7 @@ namespace PrinoVan.ViewModel
         public void BeginEdit(TcpPrinterConfigViewModel tcpPrinterConfig)
         {
             this.TcpPrinterConfigViewModel = tcpPrinterConfig;
+            tcpPrinterConfig.TcpPrinterConfig.BeginEdit();
 
             if (tcpPrinterConfig.TcpPrinterConfig is RawTcpPrinterConfig raw)
             {

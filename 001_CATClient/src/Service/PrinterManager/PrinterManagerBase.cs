@@ -21,6 +21,7 @@ namespace PrinoVan.Service.PrinterManager {
         /// </summary>
         private const string PRINTER_COMPONENT = "pdfprinter";
         private const string FILE_TYPE_PROG_ID_PREFIX = "CATClient";
+        private const string CLASSES_KEY = @"SOFTWARE\Classes";
 
         /// <summary>
         /// The manager of the installed PDF printer driver; <c>null</c> if the printer component was deselected in the setup.
@@ -132,26 +133,30 @@ namespace PrinoVan.Service.PrinterManager {
             var fileTypes = printerSettings.Select(x => x.RegisterForFileType).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.ToLowerInvariant()).ToArray();
             var command = $"\"{MiscUtils.GetLauncherPathOrAppPath()}\" \"%1\"";
 
-            using (var classesKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes", true)) {
+            // Read-only where nothing changes: the unelevated tray process runs this at startup, and extension keys may deny write
+            using (var classesKey = Registry.LocalMachine.OpenSubKey(CLASSES_KEY)) {
                 foreach (var fileType in classesKey.GetSubKeyNames().Where(x => x.StartsWith(".") && !fileTypes.Contains(x.ToLowerInvariant()))) {
-                    using (var fileTypeKey = classesKey.OpenSubKey(fileType, true)) {
+                    using (var fileTypeKey = classesKey.OpenSubKey(fileType)) {
                         if (fileTypeKey?.GetValue(null) is string progId && progId == FILE_TYPE_PROG_ID_PREFIX + fileType.ToLowerInvariant()) {
-                            fileTypeKey.DeleteValue("");
-                            classesKey.DeleteSubKeyTree(progId, false);
+                            using (var writableFileTypeKey = classesKey.OpenSubKey(fileType, true)) {
+                                writableFileTypeKey.DeleteValue("");
+                            }
+                            Registry.LocalMachine.DeleteSubKeyTree($@"{CLASSES_KEY}\{progId}", false);
                             Debug.WriteLine($"Unregistered file type {fileType}");
                         }
                     }
                 }
                 foreach (var fileType in fileTypes) {
                     var progId = FILE_TYPE_PROG_ID_PREFIX + fileType;
-                    using (var commandKey = classesKey.CreateSubKey($@"{progId}\shell\open\command"))
-                    using (var fileTypeKey = classesKey.CreateSubKey(fileType)) {
-                        if (command != (string)commandKey.GetValue(null) || progId != (string)fileTypeKey.GetValue(null)) {
-                            commandKey.SetValue("", command);
-                            fileTypeKey.SetValue("", progId);
-                            Debug.WriteLine($"Registered file type {fileType}");
+                    using (var commandKey = classesKey.OpenSubKey($@"{progId}\shell\open\command"))
+                    using (var fileTypeKey = classesKey.OpenSubKey(fileType)) {
+                        if (command == (string)commandKey?.GetValue(null) && progId == (string)fileTypeKey?.GetValue(null)) {
+                            continue;
                         }
                     }
+                    Registry.SetValue($@"{Registry.LocalMachine.Name}\{CLASSES_KEY}\{progId}\shell\open\command", "", command);
+                    Registry.SetValue($@"{Registry.LocalMachine.Name}\{CLASSES_KEY}\{fileType}", "", progId);
+                    Debug.WriteLine($"Registered file type {fileType}");
                 }
             }
         }

@@ -188,7 +188,7 @@ namespace PrinoVan.Service.TcpPrinterService
 
         public static async Task SaveAndUpload(string fileName, Stream dataStream, LprPrintJob job, TcpPrinterConfigBase config)
         {
-            var filePath = MiscUtils.GetFileNameWithCounter(Path.Combine(OutputDirectory, fileName + ".prt"));
+            var filePath = MiscUtils.GetFileNameWithCounter(Path.Combine(OutputDirectory, MiscUtils.ReplaceInvalidFileNameChars(fileName) + ".prt"));
 
             lock (_currentlyHandledFiles)
             {

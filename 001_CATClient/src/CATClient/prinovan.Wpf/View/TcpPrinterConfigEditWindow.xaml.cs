@@ -57,7 +57,14 @@ namespace PrinoVan.View
         public bool? ShowDialog(TcpPrinterConfigViewModel tcpPrinterConfig)
         {
             ViewModel.BeginEdit(tcpPrinterConfig);
-            return base.ShowDialog();
+            var result = base.ShowDialog();
+            if (result != true)
+            {
+                // Cancelled or closed without OK: the configuration keeps its values from before editing
+                tcpPrinterConfig.TcpPrinterConfig.CancelEdit();
+                tcpPrinterConfig.FirstColumnValueChanged(null);
+            }
+            return result;
         }
     }
 }
