@@ -33,7 +33,7 @@ namespace CefSharp.Wpf
             Task.Run(() =>
             {
                 LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(true));
-                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(address));
+                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs());
                 LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
             });
         }

@@ -10,16 +10,10 @@ namespace CefSharp
 
     public interface IBrowser
     {
-        bool IsPopup { get; }
-
-        IFrame MainFrame { get; }
     }
 
     public interface IFrame
     {
-        string Url { get; }
-
-        void LoadUrl(string url);
     }
 
     public interface ILifeSpanHandler

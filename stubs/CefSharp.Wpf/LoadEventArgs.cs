@@ -15,11 +15,5 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(string url)
-        {
-            Url = url;
-        }
-
-        public string Url { get; }
     }
 }

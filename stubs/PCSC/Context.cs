@@ -19,11 +19,6 @@ namespace PCSC
         Any
     }
 
-    public enum SCardError
-    {
-        ReaderUnavailable
-    }
-
     public interface ICardReader : IDisposable
     {
         /// <summary>Sends a control code with the buffer to the reader; returns the number of bytes written to receiveBuffer.</summary>
@@ -49,7 +44,7 @@ namespace PCSC
 
             public ICardReader ConnectReader(string readerName, SCardShareMode mode, SCardProtocol preferredProtocol)
             {
-                throw new ReaderUnavailableException(SCardError.ReaderUnavailable, $"Reader \"{readerName}\" is not available: no smart-card reader service (PCSC stand-in).");
+                throw new ReaderUnavailableException($"Reader \"{readerName}\" is not available: no smart-card reader service (PCSC stand-in).");
             }
         }
     }

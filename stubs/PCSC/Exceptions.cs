@@ -5,35 +5,32 @@ namespace PCSC.Exceptions
 {
     public class PCSCException : Exception
     {
-        public PCSCException(SCardError error, string message)
+        public PCSCException(string message)
             : base(message)
         {
-            SCardError = error;
         }
-
-        public SCardError SCardError { get; }
     }
 
     public class ReaderUnavailableException : PCSCException
     {
-        public ReaderUnavailableException(SCardError error, string message)
-            : base(error, message)
+        public ReaderUnavailableException(string message)
+            : base(message)
         {
         }
     }
 
     public class RemovedCardException : PCSCException
     {
-        public RemovedCardException(SCardError error, string message)
-            : base(error, message)
+        public RemovedCardException(string message)
+            : base(message)
         {
         }
     }
 
     public class UnresponsiveCardException : PCSCException
     {
-        public UnresponsiveCardException(SCardError error, string message)
-            : base(error, message)
+        public UnresponsiveCardException(string message)
+            : base(message)
         {
         }
     }

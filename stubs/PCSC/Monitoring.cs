@@ -5,12 +5,6 @@ namespace PCSC.Monitoring
 {
     public class CardStatusEventArgs : EventArgs
     {
-        public CardStatusEventArgs(string readerName)
-        {
-            ReaderName = readerName;
-        }
-
-        public string ReaderName { get; }
     }
 
     public interface ISCardMonitor : IDisposable

@@ -66,22 +66,8 @@ public class ModuleWeaver : BaseModuleWeaver
 
     private static void WeaveSetter(TypeDefinition type, PropertyDefinition property, FieldDefinition field, MethodReference raiseAndSetIfChanged)
     {
-        // Inside a generic class the field and `this` are those of the class over its own type parameters.
-        TypeReference self = type;
-        FieldReference backingField = field;
-        if (type.HasGenericParameters)
-        {
-            var instance = new GenericInstanceType(type);
-            foreach (var parameter in type.GenericParameters)
-            {
-                instance.GenericArguments.Add(parameter);
-            }
-            self = instance;
-            backingField = new FieldReference(field.Name, field.FieldType, instance);
-        }
-
         var call = new GenericInstanceMethod(raiseAndSetIfChanged);
-        call.GenericArguments.Add(self);
+        call.GenericArguments.Add(type);
         call.GenericArguments.Add(property.PropertyType);
 
         var setter = property.SetMethod;
@@ -93,7 +79,7 @@ public class ModuleWeaver : BaseModuleWeaver
         var il = setter.Body.GetILProcessor();
         il.Emit(OpCodes.Ldarg_0);
         il.Emit(OpCodes.Ldarg_0);
-        il.Emit(OpCodes.Ldflda, backingField);
+        il.Emit(OpCodes.Ldflda, field);
         il.Emit(OpCodes.Ldarg_1);
         il.Emit(OpCodes.Ldstr, property.Name);
         il.Emit(OpCodes.Call, call);

@@ -9,6 +9,5 @@ namespace CATClient.Tests
         public T Instance { get; set; }
         public int Saves { get; private set; }
         public void Save() => Saves++;
-        public void Change(T configuration) { Instance = configuration; Save(); }
     }
 }

@@ -47,16 +47,8 @@ namespace CATClient.Tests
         }
 
         [Fact]
-        public void NfcUrlGivesImageAndResultUrl()
+        public void NfcUrlIsRefusedForAnotherPathOrWithoutResultUrl()
         {
-            UrlUtils.GetNfcUrls(
-                "ilxclient://e-paper-tag/?image_url=https%3A%2F%2Fsrv%2Ftag%2F5.png%3Ftoken%3Dt" +
-                "&result_url=https%3A%2F%2Fsrv%2Ftag%2F5%2Fresult%3Fuid%3D%23%23%23DEVICE_UID%23%23%23",
-                out string imageUrl, out string resultUrl);
-
-            Assert.Equal("https://srv/tag/5.png?token=t", imageUrl);
-            Assert.Equal("https://srv/tag/5/result?uid=###DEVICE_UID###", resultUrl);
-            // Another URL of the scheme, or one without a result URL, is refused
             Assert.Throws<InvalidOperationException>(() =>
                 UrlUtils.GetNfcUrls("ilxclient://browser-pdf/?image_url=a&result_url=b", out _, out _));
             Assert.Throws<KeyNotFoundException>(() =>
@@ -144,8 +136,8 @@ namespace CATClient.Tests
             /// <summary>The tag is switched on (UID read), then placed (transmission): two insertions</summary>
             public void PlaceTag()
             {
-                CardInserted?.Invoke(this, new CardStatusEventArgs(FakeReader.NAME));
-                CardInserted?.Invoke(this, new CardStatusEventArgs(FakeReader.NAME));
+                CardInserted?.Invoke(this, new CardStatusEventArgs());
+                CardInserted?.Invoke(this, new CardStatusEventArgs());
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reactive.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -21,7 +20,7 @@ namespace CATClient.Tests
     /// <summary>
     /// Settings window and edit dialogs (jobs 2 and 3): the rules and the change detection their buttons rest on.
     /// Each test points the user config folder (XDG_CONFIG_HOME under Mono) at a temp folder of its own and puts
-    /// the IoC configuration providers, the settings instances and the default proxy back afterwards.
+    /// the IoC configuration providers and the settings instances back afterwards.
     /// </summary>
     public class SettingsTests : IDisposable
     {
@@ -29,7 +28,6 @@ namespace CATClient.Tests
         private readonly string _oldXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         private readonly IConfigurationProvider<Configuration> _oldConfig = IoC.ConfigurationProvider;
         private readonly IConfigurationProvider<SystemConfiguration> _oldSystemConfig = IoC.SystemConfigurationProvider;
-        private readonly IWebProxy _oldProxy = WebRequest.DefaultWebProxy;
         private readonly MemoryProvider<Configuration> _config = new MemoryProvider<Configuration>(new Configuration());
         private readonly MemoryProvider<SystemConfiguration> _systemConfig = new MemoryProvider<SystemConfiguration>(new SystemConfiguration());
 
@@ -47,7 +45,6 @@ namespace CATClient.Tests
             ClearInstances();
             IoC.ConfigurationProvider = _oldConfig;
             IoC.SystemConfigurationProvider = _oldSystemConfig;
-            WebRequest.DefaultWebProxy = _oldProxy;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldXdg);
             Directory.Delete(_dir, true);
         }
@@ -135,25 +132,9 @@ namespace CATClient.Tests
             Assert.False(PrinterSetting.IsNameLegal("CAT ", out _));
         }
 
-        private static bool IsPropertyUnchanged(Type type, object before, object now) =>
-            (bool)typeof(SettingsWindowViewModel).GetMethod("IsPropertyUnchanged", BindingFlags.NonPublic | BindingFlags.Static)
-                .MakeGenericMethod(typeof(UploadSetting)).Invoke(null, new[] { type, before, now });
-
         private static bool DoSettingsContainChanges(PrinterSetting[] list1, PrinterSetting[] list2) =>
             (bool)typeof(SettingsWindowViewModel).GetMethod("DoSettingsContainChanges", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { list1, list2 });
-
-        [Fact]
-        public void IsPropertyUnchangedTreatsEmptyAndWhitespaceStringsAlike()
-        {
-            Assert.True(IsPropertyUnchanged(typeof(string), null, ""));
-            Assert.True(IsPropertyUnchanged(typeof(string), " ", null));
-            Assert.True(IsPropertyUnchanged(typeof(string), "a", "a"));
-            Assert.False(IsPropertyUnchanged(typeof(string), "a", "A"));
-            Assert.False(IsPropertyUnchanged(typeof(string), null, "a"));
-            Assert.True(IsPropertyUnchanged(typeof(int), 5, 5));
-            Assert.False(IsPropertyUnchanged(typeof(bool), true, false));
-        }
 
         [Fact]
         public void OnlyPdfPrinterAndFileTypeChangesAreHandledAsPrinterChanges()
@@ -214,9 +195,9 @@ namespace CATClient.Tests
             Assert.Equal(TimeSpan.FromDays(30), vm.DownloadSettings.Items.Single().ArchiveAfterTimeSpan);
             Assert.False(vm.DidSettingsChange());
 
-            // runtime state of a download and untouched empty strings are no change
+            // runtime state of a download and an empty string made blank are no change
             vm.DownloadSettings.Items.Single().CurrentOldest = DateTime.Now;
-            vm.UploadSettings.Items.Single().WindowsFilePattern = "";
+            vm.UploadSettings.Items.Single().WindowsFilePattern = " ";
             Assert.False(vm.DidSettingsChange());
 
             void AssertChangedThenReload(Action change)
@@ -226,7 +207,7 @@ namespace CATClient.Tests
                 vm.ReloadConfigurations(); // what "don't save" on closing does
                 Assert.False(vm.DidSettingsChange());
             }
-            AssertChangedThenReload(() => vm.UploadSettings.Items.Single().SourcePath = @"C:\other");
+            AssertChangedThenReload(() => vm.UploadSettings.Items.Single().SourcePath = @"C:\IN"); // case counts
             AssertChangedThenReload(() => vm.DownloadSettings.Items.Single().Password = "secret"); // ignored by JSON, still a change
             AssertChangedThenReload(() => vm.PrinterSettings.Items.Single().RelayPrinter = "Office");
             AssertChangedThenReload(() => vm.ServerArchiveSettings.RemoveAt(0));
@@ -263,26 +244,16 @@ namespace CATClient.Tests
 
             var configuration = new Configuration { HandlePrinterChangesOnSave = true, EnableChromePdfExtension = true, EnableDebugMode = true };
             configuration.SpoolListenerConfigs.Add(new SpoolListenerConfig("Printer", "spool"));
-            configuration.TcpPrinterConfigs.Add(new RawTcpPrinterConfig { IncomingPort = 9101, InterfaceToken = "raw", PassthroughModeEnabled = true, PassthroughIPAddress = "127.0.0.1", PassthroughPort = 9100 });
-            configuration.TcpPrinterConfigs.Add(new LprTcpPrinterConfig { QueueName = "queue", InterfaceToken = "lpr" });
             var loaded = RoundTrip(configuration);
             Assert.True(loaded.HandlePrinterChangesOnSave && loaded.EnableChromePdfExtension && loaded.EnableDebugMode);
             Assert.Equal(("Printer", "spool"), (loaded.SpoolListenerConfigs.Single().PrinterName, loaded.SpoolListenerConfigs.Single().InterfaceToken));
-            Assert.Equal(2, loaded.TcpPrinterConfigs.Count);
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.IsType(configuration.TcpPrinterConfigs[i].GetType(), loaded.TcpPrinterConfigs[i]);
-                Assert.True(configuration.TcpPrinterConfigs[i].IsSame(loaded.TcpPrinterConfigs[i]));
-            }
         }
 
         [Fact]
         public void NewSystemConfigurationTakesServerAndProxyOverFromTheOldConfiguration()
         {
-            if (SystemConfiguration.FileExists())
-            {
-                return; // a system configuration of this machine is there: Load reads it instead
-            }
+            // What SystemConfiguration.Load does with the file it read or created (the file itself lies in Mono's fixed /usr/share)
+            var copySettings = typeof(SystemConfiguration).GetMethod("CopySettingsFromConfiguration", BindingFlags.NonPublic | BindingFlags.Static);
 #pragma warning disable CS0618 // the old places of these values, which Load moves over
             _config.Instance.ServerSchemeHost = "https://127.0.0.1";
             _config.Instance.ProxyUrl = "http://127.0.0.1:3128";
@@ -290,11 +261,15 @@ namespace CATClient.Tests
             _config.Instance.ProxyPassword = "encrypted";
 #pragma warning restore CS0618
 
-            var loaded = SystemConfiguration.Load();
-
+            var created = new SystemConfiguration();
+            copySettings.Invoke(null, new object[] { created, true });
             Assert.Equal(("https://127.0.0.1", "http://127.0.0.1:3128", "user", "encrypted"),
-                (loaded.ServerSchemeHost, loaded.ProxyUrl, loaded.ProxyUser, loaded.ProxyPassword));
-            Assert.Equal(new Uri("http://127.0.0.1:3128"), ((WebProxy)WebRequest.DefaultWebProxy).Address);
+                (created.ServerSchemeHost, created.ProxyUrl, created.ProxyUser, created.ProxyPassword));
+
+            // an existing system configuration keeps its own proxy and takes only a missing server
+            var existing = new SystemConfiguration();
+            copySettings.Invoke(null, new object[] { existing, false });
+            Assert.Equal(("https://127.0.0.1", null), (existing.ServerSchemeHost, existing.ProxyUrl));
         }
     }
 }

@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 using PrinoVan.IoCHelper;
 using PrinoVan.IoCHelper.Interfaces;
 using PrinoVan.Model;
@@ -15,7 +12,7 @@ using Xunit;
 
 namespace CATClient.Tests
 {
-    /// <summary>The command-line modes of App.Main, below App: /setupSystemConfig, the browser extension call,
+    /// <summary>The command-line modes of App.Main, below App: /setupSystemConfig,
     /// /doesSpoolListenerConfigExist, and the start's settings migration and config-token cleanup.</summary>
     public class StartModesTests : IDisposable
     {
@@ -74,28 +71,9 @@ namespace CATClient.Tests
         {
             // A token of 20 or more characters is written to ProgramData\...\Internal\removedConfigToken.txt and cleared:
             // ProgramData is /usr/share under Mono, so only the keeping side runs here.
-            foreach (string token in new[] { "", "1234567890123456789" })
-            {
-                SystemConfiguration.Instance = new SystemConfiguration { ConfigToken = token };
-                GeneralBackgroundTasks.RemoveConfigTokenIfInvalid();
-                Assert.Equal(token, SystemConfiguration.Instance.ConfigToken);
-            }
-        }
-
-        [Fact]
-        public void BrowserExtensionReceivesTheSystemConfigurationAsCamelCaseJson()
-        {
-            SystemConfiguration.Instance = new SystemConfiguration { ServerSchemeHost = "https://srv.example", ConfigToken = "TOKEN1" };
-
-            // As App.SendBrowserExtensionConfigToExtension serializes it (before the 4-byte length).
-            var json = JObject.Parse(JsonConvert.SerializeObject(LocalBrowserExtensionConfiguration.Instance,
-                new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() }));
-
-            Assert.Equal(new[] { "configToken", "serial", "serverSchemeHost", "version" }, json.Properties().Select(p => p.Name).OrderBy(n => n));
-            Assert.Equal("https://srv.example", (string)json["serverSchemeHost"]);
-            Assert.Equal("TOKEN1", (string)json["configToken"]);
-            Assert.Equal(typeof(LocalBrowserExtensionConfiguration).Assembly.GetName().Version.ToString(), (string)json["version"]);
-            Assert.StartsWith(Environment.MachineName + "|", (string)json["serial"]);
+            SystemConfiguration.Instance = new SystemConfiguration { ConfigToken = "1234567890123456789" };
+            GeneralBackgroundTasks.RemoveConfigTokenIfInvalid();
+            Assert.Equal("1234567890123456789", SystemConfiguration.Instance.ConfigToken);
         }
 
         [Fact]

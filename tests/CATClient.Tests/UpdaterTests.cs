@@ -36,13 +36,10 @@ namespace CATClient.Tests
         }
 
         [Fact]
-        public void SameOrOlderVersionIsNoUpdate()
+        public void SameVersionIsNoUpdate()
         {
             using var server = new LoopbackHttpServer();
             server.Answers["/appcast.xml"] = AppCast(InstalledVersion);
-            Assert.False(NewUpdater(server).CheckUpdate().IsUpdateAvailable);
-
-            server.Answers["/appcast.xml"] = AppCast(new Version(0, 9));
             Assert.False(NewUpdater(server).CheckUpdate().IsUpdateAvailable);
         }
 

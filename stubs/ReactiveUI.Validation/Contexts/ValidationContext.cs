@@ -1,10 +1,9 @@
-// Stand-in for ReactiveUI.Validation (not served): holds the rules of a view model; IsValid and Text follow their
+// Stand-in for ReactiveUI.Validation (not served): holds the rules of a view model; Text follows their
 // states as the observed values change (Changed of this ReactiveObject fires with them).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Concurrency;
-using System.Reactive.Linq;
 using ReactiveUI.Validation.Collections;
 using ReactiveUI.Validation.Helpers;
 
@@ -13,13 +12,10 @@ namespace ReactiveUI.Validation.Contexts
     public class ValidationContext : ReactiveObject
     {
         private readonly List<ValidationHelper> _validations = new List<ValidationHelper>();
-        private readonly IScheduler _scheduler;
-        private bool _isValid = true;
         private ValidationText _text = ValidationText.Empty;
 
         public ValidationContext(IScheduler scheduler = null)
         {
-            _scheduler = scheduler;
         }
 
         public IEnumerable<ValidationHelper> Validations
@@ -31,12 +27,6 @@ namespace ReactiveUI.Validation.Contexts
                     return _validations.ToArray();
                 }
             }
-        }
-
-        public bool IsValid
-        {
-            get => _isValid;
-            private set => this.RaiseAndSetIfChanged(ref _isValid, value);
         }
 
         public ValidationText Text
@@ -54,7 +44,7 @@ namespace ReactiveUI.Validation.Contexts
             {
                 _validations.Add(helper);
             }
-            helper.Start(_scheduler == null ? states : states.ObserveOn(_scheduler));
+            helper.Start(states);
             return helper;
         }
 
@@ -70,7 +60,6 @@ namespace ReactiveUI.Validation.Contexts
         internal void Refresh()
         {
             var validations = Validations;
-            IsValid = validations.All(v => v.IsValid);
             Text = new ValidationText(validations.Where(v => !v.IsValid).SelectMany(v => v.Text));
         }
     }

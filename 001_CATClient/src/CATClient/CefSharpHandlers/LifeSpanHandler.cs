@@ -19,7 +19,6 @@ namespace PrinoVan.CefSharpHandlers
 
         public void OnAfterCreated(IWebBrowser chromiumWebBrowser, IBrowser browser)
         {
-            Debug.WriteLine($"Browser created (popup: {browser.IsPopup})");
         }
 
         public bool DoClose(IWebBrowser chromiumWebBrowser, IBrowser browser)

@@ -5,10 +5,5 @@ namespace PrinoVan.IoCHelper.Interfaces
         TConfiguration Instance { get; set; }
 
         void Save();
-
-        /// <summary>
-        /// Replaces the current configuration with <paramref name="configuration"/> and saves it.
-        /// </summary>
-        void Change(TConfiguration configuration);
     }
 }

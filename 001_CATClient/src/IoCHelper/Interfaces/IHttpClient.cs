@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace PrinoVan.IoCHelper.Interfaces
 {
-    public interface IHttpClient : IDisposable
+    public interface IHttpClient
     {
         /// <summary>
         /// Address that relative request URIs are resolved against.

@@ -15,11 +15,5 @@ namespace PrinoVan.IoCHelper.Providers
         }
 
         public void Save() => Configuration.Save();
-
-        public void Change(Configuration configuration)
-        {
-            Configuration.Instance = configuration;
-            Configuration.Save();
-        }
     }
 }

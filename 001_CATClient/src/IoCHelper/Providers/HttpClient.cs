@@ -30,7 +30,5 @@ namespace PrinoVan.IoCHelper.Providers
             _client.Dispose();
             _client = new System.Net.Http.HttpClient();
         }
-
-        public void Dispose() => _client.Dispose();
     }
 }

@@ -15,11 +15,5 @@ namespace PrinoVan.IoCHelper.Providers
         }
 
         public void Save() => SystemConfiguration.Save();
-
-        public void Change(SystemConfiguration configuration)
-        {
-            SystemConfiguration.Instance = configuration;
-            SystemConfiguration.Save();
-        }
     }
 }
