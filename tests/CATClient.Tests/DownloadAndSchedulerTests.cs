@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using DynamicData;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PrinoVan.IoCHelper;
@@ -20,6 +22,7 @@ using PrinoVan.Service.DownloadServiceHelper.API.JsonRpc;
 using PrinoVan.Service.ServerArchiveService;
 using PrinoVan.Utils;
 using Xunit;
+using DownloadService = PrinoVan.Service.DownloadServiceHelper.BackgroundService;
 using Field = PrinoVan.Service.DownloadServiceHelper.API.Models.Field;
 
 namespace CATClient.Tests
@@ -32,6 +35,7 @@ namespace CATClient.Tests
         readonly IFileProvider _savedFiles = IoC.FileProvider;
         readonly IDirectoryProvider _savedDirectories = IoC.DirectoryProvider;
         readonly IConfigurationProvider<SystemConfiguration> _savedSystemConfiguration = IoC.SystemConfigurationProvider;
+        readonly ISettingsProvider<DownloadSetting> _savedDownloadSettings = IoC.DownloadSettingsProvider;
 
         public DownloadAndSchedulerTests() => Directory.CreateDirectory(_temp);
 
@@ -42,6 +46,7 @@ namespace CATClient.Tests
             IoC.FileProvider = _savedFiles;
             IoC.DirectoryProvider = _savedDirectories;
             IoC.SystemConfigurationProvider = _savedSystemConfiguration;
+            IoC.DownloadSettingsProvider = _savedDownloadSettings;
             Directory.Delete(_temp, true);
         }
 
@@ -63,9 +68,10 @@ namespace CATClient.Tests
                     {""id"":4,""name"":""write_date"",""ttype"":""datetime"",""relation"":false},
                     {""id"":5,""name"":""partner_id"",""ttype"":""many2one"",""relation"":""res.partner""},
                     {""id"":6,""name"":""user_id"",""ttype"":""many2one"",""relation"":""res.users""},
-                    {""id"":7,""name"":""note"",""ttype"":""html"",""relation"":false}]",
+                    {""id"":7,""name"":""note"",""ttype"":""html"",""relation"":false},
+                    {""id"":8,""name"":""tag_ids"",""ttype"":""many2many"",""relation"":""crm.tag""}]",
                 ["sale.order"] = @"""result"":[{""id"":7,""display_name"":""S00007"",""create_date"":""2024-03-15 09:00:00"",
-                    ""write_date"":""2024-03-15 10:30:00"",""partner_id"":[5,""Acme & Co""],""user_id"":false,""note"":""<p>Call back</p>""}]",
+                    ""write_date"":""2024-03-15 10:30:00"",""partner_id"":[5,""Acme & Co""],""user_id"":false,""note"":""<p>Call back</p>"",""tag_ids"":[3,4]}]",
                 ["ir.attachment"] = @"""result"":[{""id"":11,""name"":""offer.pdf"",""create_date"":""2024-03-15 09:05:00"",
                     ""write_date"":""2024-03-15 10:00:00"",""res_name"":""S00007"",""file_size"":13,""res_id"":7}]",
             };
@@ -129,6 +135,7 @@ namespace CATClient.Tests
             Assert.Contains("<partner_id id=\"5\">Acme &amp; Co</partner_id>", xml);
             Assert.Contains("<user_id id=\"0\"></user_id>", xml);
             Assert.Contains("<note>&lt;p&gt;Call back&lt;/p&gt;</note>", xml);
+            Assert.Contains("<tag_ids>3,4</tag_ids>", xml);
 
             // Next run: the session is kept (no new login) and an attachment already on disk with its size is not fetched again
             server.Calls.Clear();
@@ -161,6 +168,65 @@ namespace CATClient.Tests
             Assert.Equal("Access Denied", e.ExceptionData.Message);
             Assert.False(await Connector.TryLogin(setting));
             Assert.Null(setting.Cookie);
+        }
+
+        [Fact]
+        public void InvalidFieldErrorsRemoveTheNamedFieldOrEndTheRetries()
+        {
+            var remove = typeof(AttachmentDownloaderClient).GetMethod("RemoveInvalidField", BindingFlags.NonPublic | BindingFlags.Static);
+            var fields = new List<Field> { new Field("id", "integer", null), new Field("x_note", "char", null) };
+            bool Remove(string message, string quote1, string quote2) => (bool)remove.Invoke(null, new object[] { fields, message, quote1, quote2 });
+
+            Assert.True(Remove("Invalid field 'x_note' on model 'sale.order'", "'", "'"));
+            Assert.Equal(new[] { "id" }, fields.Select(x => x.Name));
+            Assert.False(Remove("Invalid field 'x_note' on model 'sale.order'", "'", "'"));
+            Assert.False(Remove("Invalid field x_note on model sale.order", "\n- ", " "));
+        }
+
+        /// <summary>A server that fails, or whose answers never come before the request is cancelled; it also holds the download settings.</summary>
+        sealed class UnansweringServer : IAttachmentDownloaderClient, ISettingsProvider<DownloadSetting>
+        {
+            public readonly TaskCompletionSource<bool> Asked = new TaskCompletionSource<bool>();
+            public Exception Failure;
+            public SourceList<DownloadSetting> Instances { get; } = new SourceList<DownloadSetting>();
+
+            public async Task<JsonRpcResponse<T>> Send<T>(JsonRpcRequest request, string url, Cookie cookie = null,
+                CancellationToken cancellationToken = default, bool throwOnException = true)
+            {
+                Asked.TrySetResult(true);
+                if (Failure != null) throw Failure;
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+                return null;
+            }
+
+            public Task<JsonRpcResponse<T>> SendAndRemoveInvalidField<T>(Func<JsonRpcRequest> createRequest, List<Field> fields,
+                string fieldNameQuote1, string fieldNameQuote2, string url, Cookie cookie = null, CancellationToken cancellationToken = default) =>
+                throw new NotSupportedException();
+
+            public Task<(bool Successful, Stream Stream, HttpResponseMessage ResponseMessage)> TryGetStream(string url, string urlParams,
+                long attachmentId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task BackgroundDownloadKeepsRunningUntilStoppedAndStopsDuringADownload(bool serverUnreachable)
+        {
+            var server = new UnansweringServer { Failure = serverUnreachable ? new HttpRequestException("No such host is known") : null };
+            var setting = NewDownloadSetting();
+            setting.Cookie = new Cookie("session_id", "s1");
+            server.Instances.Add(setting);
+            IoC.AttachmentDownloaderClient = server;
+            IoC.DownloadSettingsProvider = server;
+
+            DownloadService.Start(false);
+            await server.Asked.Task;
+            await Task.Delay(100);
+            Assert.True(DownloadService.IsRunning);
+
+            var stop = DownloadService.Stop();
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(5000)));
+            Assert.False(DownloadService.IsRunning);
         }
 
         // ---- Configuration download with the config token ----

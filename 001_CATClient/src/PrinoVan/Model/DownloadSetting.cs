@@ -258,11 +258,11 @@ namespace PrinoVan.Model
          DateTime[] currentOldests = JsonConvert.DeserializeObject<DateTime[]>(json);
          int i = 0;
          foreach(DownloadSetting setting in items) {
-            setting.CurrentOldest = currentOldests[i];
-            i++;
             if(i == currentOldests.Length) {
                break;
             }
+            setting.CurrentOldest = currentOldests[i];
+            i++;
          }
       }
    }

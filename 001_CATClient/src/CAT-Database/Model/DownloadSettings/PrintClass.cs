@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using PrinoVan.IoCHelper;
@@ -42,8 +43,11 @@ namespace PrinoVan.Service.DownloadServiceHelper
                     }
                     catch (TaskCanceledException)
                     {
-                        cts = new CancellationTokenSource();
-                        ct = cts.Token;
+                        return;
+                    }
+                    catch (HttpRequestException e) // Server not reachable, try again on the next run
+                    {
+                        Debug.WriteLine(e.Message);
                         return;
                     }
                     catch (API.JsonRpc.JsonRpcException e) when (e.Code == 100) // Session Expired

@@ -84,6 +84,9 @@ namespace PrinoVan.Service.DownloadServiceHelper.API.RecordTypes
                         }
 
                         break;
+                    case RelationType.Many2Many:
+                        record.Add(field.Name, string.Join(",", property.Value));
+                        break;
                     default:
                         record.Add(field.Name, property.Value.Value<string>());
                         break;

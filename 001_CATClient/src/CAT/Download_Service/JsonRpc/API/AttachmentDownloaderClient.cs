@@ -41,7 +41,7 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
                 Content = new StringContent(json, Encoding.UTF8, "application/json-rpc")
             };
 
-            if (cookie != null) _cookieContainer.SetCookies(baseUri, cookie.Value);
+            if (cookie != null) _cookieContainer.SetCookies(baseUri, $"{cookie.Name}={cookie.Value}");
 
             await App.SetupProxyTask;
             using var httpResponse = await _client.SendAsync(requestMessage, cancellationToken);
@@ -82,7 +82,7 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
 
             return httpResponse.IsSuccessStatusCode
                 ? (true, await httpResponse.Content.ReadAsStreamAsync(), httpResponse)
-                : default;
+                : (false, null, httpResponse);
         }
 
         public async Task<JsonRpcResponse<T>> SendAndRemoveInvalidField<T>(Func<JsonRpcRequest> createRequest,
@@ -95,7 +95,7 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
             {
                 var request = createRequest();
                 response = await this.Send<T>(request, url, cookie, cancellationToken, false);
-                if (!response.IsError) return response;
+                if (response?.IsError != true) return response;
             } while (RemoveInvalidField(fields, response.Error.ExceptionData.Message, fieldNameQuote1,
                 fieldNameQuote2));
 
@@ -113,13 +113,13 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
 
             if (fieldNameIndex - fieldNameQuote1.Length == -1)
             {
-                RemoveInvalidField(fields, errorMessage, "'", "'");
-                return true;
+                return fieldNameQuote1 != "'" && RemoveInvalidField(fields, errorMessage, "'", "'");
             }
 
+            if (fieldNameEndIndex == -1) return false;
+
             var fieldName = errorMessage.Substring(fieldNameIndex, fieldNameEndIndex - fieldNameIndex - fieldNameQuote2.Length + 1);
-            fields.RemoveAll(x => x.Name == fieldName);
-            return true;
+            return fields.RemoveAll(x => x.Name == fieldName) > 0;
         }
     }
 }

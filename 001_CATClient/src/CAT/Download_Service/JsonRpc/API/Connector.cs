@@ -207,6 +207,8 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
             var (Successful, Stream, ResponseMessage) = await IoC.AttachmentDownloaderClient.TryGetStream(
                 downloadSetting.HttpsUrl, GetAttachmentFileUrlParams, attachment.Id);
 
+            using (ResponseMessage)
+            using (Stream)
             if (Successful)
             {
                 using (var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None,
@@ -219,8 +221,6 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
                 File.SetCreationTime(path, attachment.CreateDate);
                 File.SetLastWriteTime(path, attachment.WriteDate);
             }
-
-            ResponseMessage?.Dispose();
         }
 
         private static string GetPathAndCreateDirectories(DownloadSetting downloadSetting, string folderName,
