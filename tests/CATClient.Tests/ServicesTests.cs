@@ -287,6 +287,17 @@ namespace CATClient.Tests
         }
 
         [Fact]
+        public void LprSubcommandLinesWithoutCountAndNameAreRefused()
+        {
+            UseTcpPrinterConfigs(new LprTcpPrinterConfig { QueueName = "lp1", InterfaceToken = "tok-lp1" });
+            var job = new LprPrintJob();
+            var state = new LprConnectionState(null);
+            foreach (var operand in new[] { "12", "12 cf" })
+                Assert.False(job.TryParse(PrinoVan.Enums.LprReceiveJobSubcommand.ReceiveControlFile, operand, state));
+            Assert.False(job.TryParse(PrinoVan.Enums.LprReceiveJobSubcommand.ReceiveDataFile, "12", state));
+        }
+
+        [Fact]
         public async Task RawJobIsReceivedForwardedToThePassthroughPrinterAndWrittenForUpload()
         {
             var printer = new TcpListener(IPAddress.Loopback, 0);

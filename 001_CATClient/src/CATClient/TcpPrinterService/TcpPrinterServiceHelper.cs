@@ -78,7 +78,7 @@ namespace PrinoVan.Service.TcpPrinterService
             var info = new ProcessStartInfo
             {
                 FileName = "sc.exe", Arguments = arguments, Verb = "runas",
-                UseShellExecute = false, CreateNoWindow = true,
+                UseShellExecute = true, CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             try

@@ -52,11 +52,12 @@ namespace PrinoVan.Service.TcpPrinterService
         {
             OverrideConfiguration(args);
             Directory.CreateDirectory(OutputDirectory);
-            Task.Run(StartRequestHandlers, _cts.Token);
-            Task.Run(RetryFailedUploads, _cts.Token);
+            var ct = _cts.Token;
+            Task.Run(() => StartRequestHandlers(ct), ct);
+            Task.Run(() => RetryFailedUploads(ct), ct);
         }
 
-        private void StartRequestHandlers()
+        private void StartRequestHandlers(CancellationToken ct)
         {
             var tasks = new List<Task>();
             var lprStarted = false;
@@ -69,12 +70,12 @@ namespace PrinoVan.Service.TcpPrinterService
                     if (!lprStarted)
                     {
                         lprStarted = true;
-                        tasks.Add(Task.Run(() => WaitForAndHandleRequest(null, TcpPrinterProtocol.Lpr, index)));
+                        tasks.Add(Task.Run(() => WaitForAndHandleRequest(null, TcpPrinterProtocol.Lpr, index, ct)));
                     }
                     continue;
                 }
 
-                tasks.Add(Task.Run(() => WaitForAndHandleRequest(tcpPrinterConfig, TcpPrinterProtocol.Raw, index)));
+                tasks.Add(Task.Run(() => WaitForAndHandleRequest(tcpPrinterConfig, TcpPrinterProtocol.Raw, index, ct)));
             }
 
             if (tasks.Count == 0)
@@ -84,7 +85,7 @@ namespace PrinoVan.Service.TcpPrinterService
             }
         }
 
-        private void WaitForAndHandleRequest(TcpPrinterConfigBase tcpPrinterConfig, TcpPrinterProtocol protocol, int index)
+        private void WaitForAndHandleRequest(TcpPrinterConfigBase tcpPrinterConfig, TcpPrinterProtocol protocol, int index, CancellationToken ct)
         {
             int port;
 
@@ -97,6 +98,7 @@ namespace PrinoVan.Service.TcpPrinterService
             {
                 listener = new TcpListener(IPAddress.Any, port);
                 listener.Start();
+                ct.Register(listener.Stop);
 
                 Debug.WriteLine($"Listening to tcp port {port}; Protocol: {protocol}; Config at: {index}");
             }
@@ -111,7 +113,7 @@ namespace PrinoVan.Service.TcpPrinterService
             {
                 try
                 {
-                    if (_cts.IsCancellationRequested)
+                    if (ct.IsCancellationRequested)
                     {
                         listener.Stop();
                         return;
@@ -172,7 +174,15 @@ namespace PrinoVan.Service.TcpPrinterService
             var ipEndPoint = new IPEndPoint(GetIPAddress(config.PassthroughIPAddress), config.PassthroughPort);
             var client = new TcpClient(ipEndPoint.AddressFamily);
             client.ReceiveTimeout = (int) TimeSpan.FromMinutes(10).TotalMilliseconds;
-            client.Connect(ipEndPoint);
+            try
+            {
+                client.Connect(ipEndPoint);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
             return client;
         }
 
@@ -269,9 +279,9 @@ namespace PrinoVan.Service.TcpPrinterService
             throw new InvalidOperationException($"There is no queue with name \"{printJob.QueueName}\".");
         }
 
-        private static async Task RetryFailedUploads()
+        private static async Task RetryFailedUploads(CancellationToken ct)
         {
-            while (true)
+            while (!ct.IsCancellationRequested)
             {
                 try
                 {
@@ -309,9 +319,8 @@ namespace PrinoVan.Service.TcpPrinterService
                     Debug.WriteLine($"Error trying to reupload failed uploads: {ex}");
                 }
 
-                await Task.Delay(300_000);
+                await Task.Delay(300_000, ct);
             }
-            // ReSharper disable once FunctionNeverReturns
         }
 
         private static void AddFileToFailedUploads(string filePath, LprPrintJob lprPrintJob, TcpPrinterConfigBase config)

@@ -32,7 +32,10 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
                     {
                         connectionState.OutgoingStream.Write(fullBuffer, 0, fullBuffer.Length);
                         connectionState.SaveDebugLogIfEnabled(fullBuffer, fullBuffer.Length, LprDebugLogDirection.ToOutgoing);
-                        CheckAcknowledgement(connectionState);
+                        if (command == LprCommand.ReceivePrinterJob)
+                        {
+                            CheckAcknowledgement(connectionState);
+                        }
                     }
 
                     if (command == LprCommand.ReceivePrinterJob)
@@ -121,7 +124,10 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
                 {
                     connectionState.OutgoingStream.Write(buffer, 0, bytesRead);
                     connectionState.SaveDebugLogIfEnabled(buffer, bytesRead, LprDebugLogDirection.ToOutgoing);
-                    CheckAcknowledgement(connectionState);
+                    if (buffer[bytesRead - 1] == '\n')
+                    {
+                        CheckAcknowledgement(connectionState);
+                    }
                 }
 
                 memoryStream.Write(buffer, 0, bytesRead);
@@ -228,7 +234,7 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
 
         private static void ForwardInBothDirections(LprConnectionState connectionState)
         {
-            if (!connectionState.IsOutgoingConnected || !connectionState.IncomingClient.Connected)
+            if (connectionState?.IsOutgoingConnected != true || !connectionState.IncomingClient.Connected)
             {
                 return;
             }

@@ -86,6 +86,10 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
         private bool TryParseReceiveControlFile(string msg)
         {
             int whitespaceIndex = msg.IndexOf(' ');
+            if (whitespaceIndex < 0 || msg.Length < whitespaceIndex + 7)
+            {
+                return false;
+            }
 
             string byteCountStr = msg.Substring(0, whitespaceIndex);
             if (!int.TryParse(byteCountStr, out int byteCount))
@@ -153,6 +157,10 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
         private bool TryParseReceiveDataFile(string operand)
         {
             int whitespaceIndex = operand.IndexOf(' ');
+            if (whitespaceIndex < 0)
+            {
+                return false;
+            }
 
             string byteCountStr = operand.Substring(0, whitespaceIndex);
             if (!long.TryParse(byteCountStr, out long byteCount))
