@@ -233,6 +233,25 @@ namespace CATClient.Tests
             Assert.Equal("8", File.ReadAllText(version));
         }
 
+        // ---- Archives: processed files are nested by their write time, and only then ----
+
+        [Fact]
+        public async Task ArchiveCheckNestsProcessedFilesOnlyForSettingsThatNestAndEndsWithTheMoves()
+        {
+            var flat = Directory.CreateDirectory(Path.Combine(_temp, "flat")).FullName;
+            var nested = Directory.CreateDirectory(Path.Combine(_temp, "nested")).FullName;
+            File.WriteAllText(Path.Combine(flat, "a.pdf"), "a");
+            File.WriteAllText(Path.Combine(nested, "b.pdf"), "b");
+            File.SetLastWriteTime(Path.Combine(nested, "b.pdf"), new DateTime(2024, 5, 10));
+            var settings = new DynamicData.SourceList<UploadSetting>();
+            settings.Edit(list => list.AddRange(new[] { new UploadSetting { ProcessedTargetPath = flat, NestWithWriteTimestamp = false }, new UploadSetting { ProcessedTargetPath = nested, NestWithWriteTimestamp = true } }));
+
+            await PrinoVan.Service.BackgroundTasks.GeneralBackgroundTasks.CheckArchives(settings);
+
+            Assert.Equal(new[] { "a.pdf" }, Directory.GetFiles(flat).Select(Path.GetFileName));
+            Assert.True(File.Exists(Path.Combine(nested, "2024", "05", "b.pdf")));
+        }
+
         // ---- Server archive: which settings and files are due ----
 
         [Fact]

@@ -1,7 +1,11 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using AutoUpdater.Net;
+using AutoUpdater.Net.Model;
 using Xunit;
 
 namespace CATClient.Tests
@@ -56,6 +60,29 @@ namespace CATClient.Tests
             Assert.False(installed);
             Assert.True(offered);
             Assert.Equal(new[] { "/appcast.xml" }, server.Requests.ToArray());
+        }
+
+        [Fact]
+        public async Task EachDownloadEndsWithItsOwnResultAndAnInstallerThatCannotStartFailsIt()
+        {
+            using var server = new LoopbackHttpServer();
+            var installer = $"setup-{Guid.NewGuid():N}.exe";
+            server.Answers["/" + installer] = "not an installer";
+            var updater = NewUpdater(server);
+            Task Download(string file) => updater.DownloadUpdate(new UpdateInfo { DownloadURL = new Uri(server.BaseUrl + file) });
+
+            try
+            {
+                await Assert.ThrowsAsync<WebException>(() => Download("missing-" + installer));
+                var second = Download(installer);
+                Assert.Same(second, await Task.WhenAny(second, Task.Delay(10000)));
+                await Assert.ThrowsAsync<Win32Exception>(() => second);
+            }
+            finally
+            {
+                foreach (var file in new[] { installer, "missing-" + installer })
+                    File.Delete(Path.Combine(Path.GetTempPath(), file));
+            }
         }
     }
 }

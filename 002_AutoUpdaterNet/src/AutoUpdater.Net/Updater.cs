@@ -273,7 +273,7 @@ namespace AutoUpdater.Net
 
             WebRequest webRequest = WebRequest.Create(appCastUrl);
             webRequest.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            WebResponse webResponse = webRequest.GetResponse();
+            using WebResponse webResponse = webRequest.GetResponse();
             var webStream = webResponse.GetResponseStream();
 
             XmlDocument xmlDocument = new XmlDocument();
@@ -337,7 +337,7 @@ namespace AutoUpdater.Net
         }
 
         private static readonly WebClient _webClient = new WebClient();
-        private static readonly TaskCompletionSource<bool> downloadTask = new TaskCompletionSource<bool>();
+        private static TaskCompletionSource<bool> downloadTask;
         private static float progressPercentage = 0;
 
         private static string TempFilePath { get; set; }
@@ -355,6 +355,7 @@ namespace AutoUpdater.Net
             // Use new file downloaded filename
             Debug.WriteLine("Starting Download, save path: " + TempFilePath);
 
+            downloadTask = new TaskCompletionSource<bool>();
             _webClient.DownloadProgressChanged += OnDownloadProgressChanged;
             _webClient.DownloadFileCompleted += OnDownloadComplete;
             _webClient.DownloadFileAsync(updateInfo.DownloadURL, TempFilePath);
@@ -392,6 +393,9 @@ namespace AutoUpdater.Net
 
         private async void OnDownloadComplete(object sender, AsyncCompletedEventArgs e)
         {
+            var completion = downloadTask;
+            _webClient.DownloadProgressChanged -= OnDownloadProgressChanged;
+            _webClient.DownloadFileCompleted -= OnDownloadComplete;
             if (!e.Cancelled && e.Error == null)
             {
                 Debug.WriteLine($"Download complete");
@@ -422,25 +426,32 @@ namespace AutoUpdater.Net
                     UseShellExecute = false
                 };
                 Debug.WriteLine($"Starting update process: {TempFilePath} {UpdaterParameters}");
-                Process.Start(startInfo);
+                try
+                {
+                    Process.Start(startInfo);
 
-                // terminaing this process is left to the external downloaded application
-                UpdateStartedAction?.Invoke();
+                    // terminaing this process is left to the external downloaded application
+                    UpdateStartedAction?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    completion.TrySetException(ex);
+                }
             }
             else
             {
                 Debug.WriteLine($"Download canceled: {e.Error}");
                 if (e.Error != null)
                 {
-                    downloadTask.TrySetException(e.Error);
+                    completion.TrySetException(e.Error);
                 }
                 else
                 {
-                    downloadTask.TrySetCanceled();
+                    completion.TrySetCanceled();
                 }
             }
 
-            downloadTask.TrySetResult(true);
+            completion.TrySetResult(true);
         }
     }
 }

@@ -93,11 +93,13 @@ namespace PrinoVan.Service.SpoolListenerService
 
         private static void ListenToPrinter(SpoolListenerConfig config, CancellationToken ct)
         {
-            PrintQueue printQueue;
+            PrintQueue printQueue = null;
+            LocalPrintServer printServer = null;
 
             try
             {
-                printQueue = new PrintQueue(new LocalPrintServer(), config.PrinterName, PrintSystemDesiredAccess.AdministratePrinter);
+                printServer = new LocalPrintServer();
+                printQueue = new PrintQueue(printServer, config.PrinterName, PrintSystemDesiredAccess.AdministratePrinter);
                 if (!printQueue.KeepPrintedJobs)
                 {
                     SetKeepPrintedJobs(config.PrinterName);
@@ -110,9 +112,12 @@ namespace PrinoVan.Service.SpoolListenerService
             {
                 Debug.WriteLine($"Error trying to listen to printer \"{config.PrinterName}\":");
                 Debug.WriteLine(ex);
+                printQueue?.Dispose();
+                printServer?.Dispose();
                 return;
             }
 
+            using (printServer)
             using (printQueue)
             {
                 while (!ct.IsCancellationRequested)
@@ -127,7 +132,14 @@ namespace PrinoVan.Service.SpoolListenerService
                                 if (job.IsSpooling || job.IsDeleting || !(job.IsPrinted || job.IsCompleted))
                                     continue;
 
-                                TakePrintJob(job, config);
+                                try
+                                {
+                                    TakePrintJob(job, config);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Debug.WriteLine(ex);
+                                }
                             }
                         }
                     }

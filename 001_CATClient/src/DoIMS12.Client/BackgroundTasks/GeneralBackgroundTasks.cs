@@ -5,6 +5,7 @@ using PrinoVan.Service.UploadServiceHelper;
 using PrinoVan.Utils;
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -135,14 +136,15 @@ namespace PrinoVan.Service.BackgroundTasks
             {
                 // Create a copy for multithreading
                 UploadSetting[] uploadSettingsCopy = (UploadSetting[])((UploadSetting[])uploadSettings.Items).Clone();
+                var tasks = new List<Task>();
 
                 foreach (var setting in uploadSettingsCopy)
                 {
-                    Task.Run(() =>
+                    tasks.Add(Task.Run(() =>
                     {
                         string filesSourcePath = setting.ProcessedTargetPath;
 
-                        if (!Directory.Exists(filesSourcePath))
+                        if (!setting.NestWithWriteTimestamp || !Directory.Exists(filesSourcePath))
                         {
                             return;
                         }
@@ -154,8 +156,9 @@ namespace PrinoVan.Service.BackgroundTasks
                             if (string.IsNullOrEmpty(setting.FilePatternRegex) || Regex.IsMatch(file, setting.FilePatternRegex))
                                 BackgroundService.MoveFile(file, setting.NestWithWriteTimestamp, setting.ProcessedTargetPath);
                         }
-                    });
+                    }));
                 }
+                return Task.WhenAll(tasks);
             });
         }
 

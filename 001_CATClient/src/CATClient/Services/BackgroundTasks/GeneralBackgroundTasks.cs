@@ -46,17 +46,17 @@ namespace PrinoVan.Service.BackgroundTasks
             string deviceDescription;
             string token;
 
-            if (commandline.Length < 5)
+            var index = Array.IndexOf(commandline, "/setupSystemConfig");
+            if (index == -1 || commandline.Length < index + 5)
             {
                 // There is no given parameter
                 return false;
             }
 
-            var index = Array.IndexOf(commandline, "/setupSystemConfig");
             deviceDescription = commandline[index + 3];
             token = commandline[index + 4];
 
-            if (commandline.Length >= 6)
+            if (commandline.Length >= index + 6)
             {
                 hubDir = commandline[index + 5];
             }
