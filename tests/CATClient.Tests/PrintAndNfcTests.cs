@@ -142,7 +142,7 @@ namespace CATClient.Tests
         }
 
         /// <summary>Runs the test with the fake reader as NfcConnector's reader context and card monitor; restores them after.</summary>
-        static void WithReader(FakeReader reader, Action<FakeMonitor> test)
+        static void WithReader(ISCardContext reader, Action<FakeMonitor> test)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
             var context = typeof(NfcConnector).GetProperty("Context", flags);
@@ -161,6 +161,23 @@ namespace CATClient.Tests
                 context.SetValue(null, oldContext);
                 monitor.SetValue(null, oldMonitor);
             }
+        }
+
+        [Fact]
+        public void FailingReaderContextIsReleasedAndEstablishedAgain()
+        {
+            var reader = new FailingContext();
+            WithReader(reader, monitor => Assert.Empty(NfcConnector.GetAvailableReaders()));
+            Assert.True(reader.Disposed);
+        }
+
+        /// <summary>A reader context of a stopped smart-card service: each query fails.</summary>
+        sealed class FailingContext : ISCardContext, IDisposable
+        {
+            public bool Disposed;
+            public string[] GetReaders() => throw new PCSC.Exceptions.PCSCException("Service stopped");
+            public ICardReader ConnectReader(string readerName, SCardShareMode mode, SCardProtocol preferredProtocol) => throw new NotSupportedException();
+            public void Dispose() => Disposed = true;
         }
 
         static NfcTransmitter NewTransmitter(Bitmap bitmap, List<StatusChangedEventArgs> statuses)

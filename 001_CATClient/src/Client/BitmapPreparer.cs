@@ -123,7 +123,7 @@ namespace PrinoVan.Service.Nfc
                 }
             }
 
-            var newBitmap = new Bitmap(bitmapWidth, bitmapHeight, PixelFormat.Format32bppArgb);
+            using var newBitmap = new Bitmap(bitmapWidth, bitmapHeight, PixelFormat.Format32bppArgb);
             SetPixels(newBitmap, bitmapData);
             return GetPixels(newBitmap);
         }

@@ -28,22 +28,22 @@ namespace PrinoVan.Utils {
 
         public static Dictionary<string, string> GetUrlParameters(string url) {
             Uri uri = new Uri(url);
-            string queryString = uri.Query.Substring(1); // Skip first '?'
+            string queryString = uri.Query.Length > 0 ? uri.Query.Substring(1) : ""; // Skip first '?'
             string[] parameters = queryString.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
 
             Dictionary<string, string> returnValue = new Dictionary<string, string>();
             foreach (string parameter in parameters) {
                 GetParameterNameAndValue(parameter, out string name, out string value);
                 string unescapedValue = Uri.UnescapeDataString(value);
-                returnValue.Add(name, unescapedValue);
+                returnValue[name] = unescapedValue;
             }
             return returnValue;
         }
 
         private static void GetParameterNameAndValue(string parameterKeyAndValue, out string name, out string value) {
             int equalsIndex = parameterKeyAndValue.IndexOf('=');
-            name = parameterKeyAndValue.Substring(0, equalsIndex);
-            value = parameterKeyAndValue.Substring(equalsIndex + 1); // Skip '='
+            name = equalsIndex < 0 ? parameterKeyAndValue : parameterKeyAndValue.Substring(0, equalsIndex);
+            value = equalsIndex < 0 ? "" : parameterKeyAndValue.Substring(equalsIndex + 1); // Skip '='
         }
 
         public static void GetNfcUrls(string completeUrl, out string imageUrl, out string resultUrl) {

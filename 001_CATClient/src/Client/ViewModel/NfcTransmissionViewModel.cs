@@ -75,7 +75,9 @@ namespace PrinoVan.ViewModel
             _resultUrl = resultUrl;
 
             
-            Task.Run(() => DownloadImageAndTransmit(imageUrl)).ConfigureAwait(false);
+            Task.Run(() => DownloadImageAndTransmit(imageUrl)).ContinueWith(t =>
+                Application.Current.Dispatcher.Invoke(() => Status = "Image download failed: " + t.Exception!.GetBaseException().Message),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             RefreshReaders = ReactiveCommand.Create(RefreshReadersImpl);
             RefreshReadersImpl();
@@ -93,7 +95,7 @@ namespace PrinoVan.ViewModel
         {
             await App.SetupProxyTask;
             
-            Stream imageStream = await _client.GetStreamAsync(imageUrl);
+            using Stream imageStream = await _client.GetStreamAsync(imageUrl);
             var imageMemStream = new MemoryStream();
             imageStream.CopyTo(imageMemStream);
             _originalImageByteArray = new byte[imageMemStream.Length];
@@ -224,7 +226,7 @@ namespace PrinoVan.ViewModel
 
             UrlUtils.GetNfcUrls(newUrl, out string newImageUrl, out string _);
             
-            var imageStream = _client.GetStreamAsync(newImageUrl).GetAwaiter().GetResult();
+            using var imageStream = _client.GetStreamAsync(newImageUrl).GetAwaiter().GetResult();
             var imageMemStream = new MemoryStream();
             imageStream.CopyTo(imageMemStream);
             byte[] imageByteArray = new byte[imageMemStream.Length];

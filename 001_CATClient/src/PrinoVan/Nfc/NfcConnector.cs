@@ -19,8 +19,9 @@ namespace PrinoVan.Service.Nfc
             }
             catch (PCSCException)
             {
+                (Context as IDisposable)?.Dispose();
                 Context = ContextFactory.Instance.Establish(SCardScope.User);
-                return GetAvailableReaders();
+                return Context.GetReaders();
             }
         }
 

@@ -76,7 +76,7 @@ namespace PrinoVan.Service.Nfc
 
         public static string ToHex(ushort value)
         {
-            byte[] bytes = BitConverter.GetBytes(value);
+            byte[] bytes = { (byte)(value >> 8), (byte)value };
             return BitConverter.ToString(bytes);
         }
 
