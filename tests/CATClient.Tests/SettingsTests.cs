@@ -116,6 +116,16 @@ namespace CATClient.Tests
             Assert.Equal(new[] { "A target path is required" }, vm.ValidationContext.Text);
             setting.TargetPath = Path.Combine(_dir, "gone");
             Assert.Equal(new[] { $"Path {setting.TargetPath} not found" }, vm.ValidationContext.Text);
+
+            // Save parses the time only when the dialog is valid
+            setting.TargetPath = NewFolder("target");
+            foreach (var time in new[] { "25:00", "soon", "1.02:00" })
+            {
+                vm.DailyExecutionTime = time;
+                Assert.Equal(new[] { "Please enter a valid daily execution time (hh:mm)" }, vm.ValidationContext.Text);
+            }
+            vm.DailyExecutionTime = "6:05";
+            Assert.True(vm.ValidationContext.GetIsValid());
         }
 
         [Fact]
@@ -241,6 +251,10 @@ namespace CATClient.Tests
 
             var archive = RoundTrip(new[] { new ServerArchiveSetting { InterfaceToken = "arch", TargetPath = @"C:\archive", DailyExecutionTime = new TimeSpan(18, 30, 0) } }).Single();
             Assert.Equal(("arch", @"C:\archive", new TimeSpan(18, 30, 0)), (archive.InterfaceToken, archive.TargetPath, archive.DailyExecutionTime));
+
+            // the download dialog's suggestions file (CommonlyUsedSuggestions) keeps each credential's usage count
+            var credential = RoundTrip(new PrinoVan.Utils.CredentialSuggestions(3, PrinoVan.Utils.PasswordUtils.EncryptPassword("pw")));
+            Assert.Equal((3, "pw"), (credential.Usage, credential.Password));
 
             var configuration = new Configuration { HandlePrinterChangesOnSave = true, EnableChromePdfExtension = true, EnableDebugMode = true };
             configuration.SpoolListenerConfigs.Add(new SpoolListenerConfig("Printer", "spool"));

@@ -73,6 +73,12 @@ namespace PrinoVan.Service
             var systemSettings = LoadSettings(GetSettingsFullPath(), out var createdNew);
             CopySettingsFromConfiguration(systemSettings, createdNew);
 
+            // Prior to version 2.3.2 the password was saved in plaintext: encrypt it for the machine, as every writer does now
+            if (systemSettings.ProxyPassword?.Length < 50)
+            {
+                systemSettings.ProxyPassword = PasswordUtils.EncryptPasswordIfPossible(systemSettings.ProxyPassword, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            }
+
             // override default proxy settings
             if (!string.IsNullOrEmpty(systemSettings.ProxyUrl))
             {

@@ -68,7 +68,7 @@ namespace PrinoVan.Model
             {
                 if( _instances == null)
                 {
-                    _instances = new SourceList<TSelf>();
+                    System.Threading.Interlocked.CompareExchange( ref _instances, new SourceList<TSelf>(), null);
                     Debug.WriteLine( typeof( TSelf).Name + " Service config: " + GetSettingsFullPath( true));
                     Debug.WriteLine( typeof( TSelf).Name + " User config: " + GetSettingsFullPath( false));
                 }

@@ -83,6 +83,7 @@ namespace PrinoVan.Utils {
 
         public CredentialSuggestions() : this(0, string.Empty) { }
 
+        [JsonConstructor]
         public CredentialSuggestions(int usage, string encryptedPassword) {
             m_usage = usage;
             EncryptedPassword = encryptedPassword;

@@ -19,12 +19,13 @@ namespace PrinoVan.Service
             var task = Task.Run(async () =>
             {
                 var exceptionCount = 0;
+                var waited = false;
 
                 while (true)
                 {
                     try
                     {
-                        if (IsNewVersion(out var newVersion))
+                        if (!waited && IsNewVersion(out var newVersion))
                         {
                             UpdateInstalled?.Invoke(null, newVersion);
                         }
@@ -35,6 +36,7 @@ namespace PrinoVan.Service
                         Debug.WriteLine($"Created Event Wait handle object for update signal; Created new: {createdNew}");
 
                         waitHandle.WaitOne();
+                        waited = true;
 
                         Debug.WriteLine("Update signal Wait Handle ended");
 

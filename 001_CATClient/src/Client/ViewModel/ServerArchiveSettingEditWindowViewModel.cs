@@ -75,6 +75,10 @@ namespace PrinoVan.ViewModel
                 string path = v ?? "";
                 return String.IsNullOrWhiteSpace(path) ? "A target path is required" : $"Path {path} not found";
             });
+
+            this.ValidationRule(vm => vm.DailyExecutionTime,
+                v => TimeSpan.TryParse(v, out var time) && time >= TimeSpan.Zero && time < TimeSpan.FromDays(1),
+                v => "Please enter a valid daily execution time (hh:mm)");
         }
 
         public void BeginEdit(ServerArchiveSetting serverArchiveSetting)

@@ -181,7 +181,7 @@ namespace PrinoVan
 
                     if (IsInteractive)
                     {
-                        new ExceptionViewer("Es ist ein unerwarteter Fehler aufgetreten.", ex).ShowDialog();
+                        Current.Dispatcher.Invoke(() => new ExceptionViewer("Es ist ein unerwarteter Fehler aufgetreten.", ex).ShowDialog());
                     }
 
                 }
@@ -189,7 +189,7 @@ namespace PrinoVan
                 {
                     if (IsInteractive)
                     {
-                        MessageBox.Show("Error", e.ExceptionObject.ToString());
+                        MessageBox.Show(e.ExceptionObject.ToString(), "Error");
                     }
                 }
             }

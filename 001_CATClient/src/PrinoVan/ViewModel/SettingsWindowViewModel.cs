@@ -479,7 +479,7 @@ namespace PrinoVan.ViewModel
             EnableDebugMode = IoC.ConfigurationProvider.Instance.EnableDebugMode;
             ServerSchemeHost = IoC.SystemConfigurationProvider.Instance.ServerSchemeHost;
             SelectedServer = ServerInfo.GetServerByUrl(ServerSchemeHost is not null ? new Uri(ServerSchemeHost) : null);
-            if (SelectedServer is not null && SelectedServer.ServerUrl.ToString().TrimEnd('/') != ServerSchemeHost)
+            if (SelectedServer is not null && IoC.SystemConfigurationProvider.Instance.ServerSchemeHost != ServerSchemeHost)
             {
                 IoC.SystemConfigurationProvider.Instance.ServerSchemeHost = ServerSchemeHost;
                 IoC.SystemConfigurationProvider.Save();
@@ -531,7 +531,7 @@ namespace PrinoVan.ViewModel
             IoC.ConfigurationProvider.Instance.EnableDebugMode = EnableDebugMode;
             IoC.ConfigurationProvider.Save();
 
-            IoC.SystemConfigurationProvider.Instance.ServerSchemeHost = SelectedServer.ServerUrl.ToString().TrimEnd('/');
+            IoC.SystemConfigurationProvider.Instance.ServerSchemeHost = ServerSchemeHost;
             IoC.SystemConfigurationProvider.Save();
 
             // Apply settings to TCP Printer service
