@@ -161,6 +161,23 @@ namespace CATClient.Tests
             Assert.False(Changed(new[] { before }, new[] { After(p => { }), disabled }));
         }
 
+        [Fact]
+        public void ClawPdfCleanupAfterPrinterSyncPassesOverAUserWithoutClawPdfKeys()
+        {
+            // A user profile (HKEY_USERS, Mono's registry) the clawPDF keys were never created for, e.g. a user added later
+            const string sid = "S-1-5-21-7-7-7-1001";
+            Microsoft.Win32.Registry.Users.CreateSubKey(sid).Dispose();
+            try
+            {
+                typeof(PrinoVan.Service.PrinterManager.ClawPdfPrinterManager)
+                    .GetMethod("CleanupPrintersAndProfilesKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.Users.DeleteSubKeyTree(sid);
+            }
+        }
+
         /// <summary>
         /// The settings window's view model as its constructor leaves it, but built without the constructor (which asks WMI
         /// and the service manager, neither of which runs under Mono): its lists filled by its own ReloadConfigurations.

@@ -61,6 +61,7 @@ namespace PrinoVan
                         {
                             if (v.LoadingProgress != null)
                             {
+                                this.progressBar.IsIndeterminate = false;
                                 this.progressBar.Value = v.LoadingProgress.Value;
                             }
                             else

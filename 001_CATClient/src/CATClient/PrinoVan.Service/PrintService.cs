@@ -92,7 +92,7 @@ namespace PrinoVan.Service
             var pathInTemp = Path.Combine(Path.GetTempPath(), "cat-client-print-service");
             Directory.CreateDirectory(pathInTemp);
             var fileInTempPath = Path.Combine(pathInTemp, fileName);
-            if (Directory.EnumerateDirectories(pathInTemp).Any(x => x == fileInTempPath))
+            if (Directory.EnumerateFiles(pathInTemp).Any(x => x == fileInTempPath))
             {
                 var fileHashInTempPath = Path.Combine(pathInTemp, Guid.NewGuid().ToString());
                 Directory.CreateDirectory(fileHashInTempPath);
@@ -100,7 +100,18 @@ namespace PrinoVan.Service
             }
 
             File.Copy(filePath, fileInTempPath, true);
-            Print(printer, fileInTempPath, fileName);
+            try
+            {
+                Print(printer, fileInTempPath, fileName);
+            }
+            finally
+            {
+                File.Delete(fileInTempPath);
+                if (fileInTempPath != Path.Combine(pathInTemp, fileName))
+                {
+                    Directory.Delete(Path.GetDirectoryName(fileInTempPath));
+                }
+            }
         }
 
         static void Print(string printerName, string filePath, string fileName)
@@ -175,11 +186,13 @@ namespace PrinoVan.Service
 
                                 if (rw == 0)
                                 {
+                                    int error = Marshal.GetLastWin32Error();
+
                                     Debug.WriteLine(
                                         string.Format("Error printing.: {0} returned error: {1} ({2}) after printing {3} bytes",
                                             nameof(WritePrinter),
-                                            rw,
-                                            new Win32Exception(rw).Message,
+                                            error,
+                                            new Win32Exception(error).Message,
                                             bytesRead));
 
                                     return;
@@ -200,6 +213,7 @@ namespace PrinoVan.Service
             finally
             {
                 ClosePrinter(lpDeviceName);
+                Marshal.FreeHGlobal(def.pDevMode);
             }
         }
 

@@ -183,7 +183,10 @@ namespace PrinoVan.ViewModel
             if (Regex.IsMatch(address, UploadService.URL_PATTERN_DONE))
             {
                 Debug.WriteLine("Upload done: " + address);
-                PrintOnRelayPrinter();
+                if (!_isClosing)
+                {
+                    PrintOnRelayPrinter();
+                }
                 CloseWindow(true);
             }
             else if (Regex.IsMatch(address, UploadService.URL_PATTERN_CLOSE))

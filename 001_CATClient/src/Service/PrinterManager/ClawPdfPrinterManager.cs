@@ -116,9 +116,11 @@ namespace PrinoVan.Service.PrinterManager {
         private static void CleanupPrintersAndProfilesKeys() {
             MiscUtils.IterateAllUsersRegistryKeys(userKey => {
                 using (var printerMappingsKey = userKey.OpenSubKey(@"Software\clawSoft\clawPDF\Settings\ApplicationSettings\PrinterMappings", true)) { 
-                    RemoveDuplicatePrinterMappings(printerMappingsKey);
-                    AssignCATProfileToEveryCATPrinter(printerMappingsKey);
-                    RenameSubKeysToCloseGaps(printerMappingsKey);
+                    if (printerMappingsKey != null) {
+                        RemoveDuplicatePrinterMappings(printerMappingsKey);
+                        AssignCATProfileToEveryCATPrinter(printerMappingsKey);
+                        RenameSubKeysToCloseGaps(printerMappingsKey);
+                    }
                 }
 
                 RemoveAllCATProfilesExceptDefault(userKey);
@@ -177,6 +179,9 @@ namespace PrinoVan.Service.PrinterManager {
 
         private static void RemoveAllCATProfilesExceptDefault(RegistryKey userKey) {
             using (var profilesKey = userKey.OpenSubKey(@"Software\clawSoft\clawPDF\Settings\ConversionProfiles", true)) {
+                if (profilesKey == null) {
+                    return;
+                }
                 var subKeyNames = profilesKey.GetSubKeyNames();
                 var isFirst = false;
                 foreach (var subKeyName in subKeyNames) {
