@@ -191,6 +191,30 @@ namespace CATClient.Tests
             Assert.Throws<ArgumentException>(() => DataExtractorFactory.GetScanMoveService(NewSetting("OTHER"), null));
         }
 
+        [Fact]
+        public async Task FolderScanModifiedTakesNoFileWrittenAfterOneStillInUse()
+        {
+            var inUse = NewFile("a.pdf", DateTime.Now.AddHours(-2));
+            File.SetLastAccessTime(NewFile("b.pdf", DateTime.Now.AddHours(-1)), DateTime.Now.AddHours(-1));
+            File.SetLastAccessTime(inUse, DateTime.Now);
+            var handed = new List<string>();
+            var service = new FolderScanModifiedService(_src, null, fi => { handed.Add(fi.Name); return Task.CompletedTask; }) { ChangeTime = DateTime.Now.AddHours(-3) };
+
+            await service.Run(CancellationToken.None, TimeSpan.Zero);
+            Assert.Empty(handed);
+            File.SetLastAccessTime(inUse, DateTime.Now.AddHours(-1));
+            await service.Run(CancellationToken.None, TimeSpan.Zero);
+            Assert.Equal(new[] { "a.pdf", "b.pdf" }, handed);
+        }
+
+        [Fact]
+        public void FileEventOfARemovedWatcherIsIgnored()
+        {
+            var watcherCreated = typeof(BackgroundService).GetMethod("Watcher_Created", BindingFlags.Static | BindingFlags.NonPublic);
+            using (var removed = new FileSystemWatcher(_src))
+                watcherCreated.Invoke(null, new object[] { removed, new FileSystemEventArgs(WatcherChangeTypes.Created, _src, "late.pdf") });
+        }
+
         // ---------- TCP printer service ----------
 
         TcpPrinterConfigBase UseTcpPrinterConfigs(params TcpPrinterConfigBase[] configs)

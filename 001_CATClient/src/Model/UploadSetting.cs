@@ -233,7 +233,8 @@ namespace PrinoVan.Model
                 foreach( var item in items)
                 {
                     var lui = lastUploadInfos.FirstOrDefault( x => x.Id == item.Id);
-                    item.LastUploadTimestamp = lui.LastUploadTimestamp;
+                    if( lui.Id == item.Id)
+                        item.LastUploadTimestamp = lui.LastUploadTimestamp;
                 }
             }
             catch( JsonSerializationException)

@@ -37,7 +37,7 @@ namespace PrinoVan.DataExtractor
                     break;
                 }
                 currentDirectory = currentDirectory.Parent;
-            } while (currentDirectory.FullName.Length > targetDirectory.FullName.Length);
+            } while (currentDirectory != null && currentDirectory.FullName.Length > targetDirectory.FullName.Length);
 
             if (filePath == null)
             {

@@ -120,11 +120,14 @@ namespace PrinoVan.Service.UploadServiceHelper
 							// Fully stop using this UploadConfiguration if error occurred while uploading
 							if (scanResult.StopUploadOfThisConfiguration)
 							{
-								if (FileSystemWatchers.TryGetValue(uploadSetting, out var watcher))
+								lock (FileSystemWatchers)
 								{
-									watcher.Dispose();
-									FileSystemWatchers.Remove(uploadSetting);
-									System.Diagnostics.Debug.WriteLine(@"Removed FileSystemWatcher for upload setting """ + uploadSetting.SourcePath + @"""");
+									if (FileSystemWatchers.TryGetValue(uploadSetting, out var watcher))
+									{
+										watcher.Dispose();
+										FileSystemWatchers.Remove(uploadSetting);
+										System.Diagnostics.Debug.WriteLine(@"Removed FileSystemWatcher for upload setting """ + uploadSetting.SourcePath + @"""");
+									}
 								}
 							}
 						}
@@ -225,11 +228,14 @@ namespace PrinoVan.Service.UploadServiceHelper
 				System.Diagnostics.Debug.WriteLine(@"Background service not running");
 			}
 			System.Diagnostics.Debug.WriteLine(@"Disposing FileSystemWatchers");
-			foreach (var kvp in FileSystemWatchers)
+			lock (FileSystemWatchers)
 			{
-				kvp.Value.Dispose();
+				foreach (var kvp in FileSystemWatchers)
+				{
+					kvp.Value.Dispose();
+				}
+				FileSystemWatchers.Clear();
 			}
-			FileSystemWatchers.Clear();
 		}
 
 		public static void Restart(bool isService)
@@ -272,6 +278,11 @@ namespace PrinoVan.Service.UploadServiceHelper
 		{
 			var uploadSetting = GetUploadSettingFromFileSystemWatcher((FileSystemWatcher)sender);
 			System.Diagnostics.Debug.WriteLine("File created: " + e.FullPath);
+			if (uploadSetting == null)
+			{
+				// Event of a watcher that has been removed meanwhile
+				return;
+			}
 			var relativeFilePath = e.FullPath.Substring(uploadSetting.SourcePath.Length);
 			Task.Run(async () =>
 			{
@@ -442,11 +453,14 @@ namespace PrinoVan.Service.UploadServiceHelper
 
 		private static UploadSetting GetUploadSettingFromFileSystemWatcher(FileSystemWatcher fileSystemWatcher)
 		{
-			foreach (var kvp in FileSystemWatchers)
+			lock (FileSystemWatchers)
 			{
-				if (kvp.Value == fileSystemWatcher)
+				foreach (var kvp in FileSystemWatchers)
 				{
-					return kvp.Key;
+					if (kvp.Value == fileSystemWatcher)
+					{
+						return kvp.Key;
+					}
 				}
 			}
 			return null;
@@ -455,11 +469,14 @@ namespace PrinoVan.Service.UploadServiceHelper
 		public static void RefreshFileSystemWatchers(bool isService)
 		{
 			System.Diagnostics.Debug.WriteLine(@"Refreshing FileSystemWatchers");
-			// Change existing FileSystemWatchers if SourcePath has changed, remove if necessary
-			ChangeAndRemoveFileSystemWatchers();
+			lock (FileSystemWatchers)
+			{
+				// Change existing FileSystemWatchers if SourcePath has changed, remove if necessary
+				ChangeAndRemoveFileSystemWatchers();
 
-			// Create FileSystemWatchers for new UploadSettings where DataExtractor is NONE
-			CreateNewFileSystemWatchers(isService);
+				// Create FileSystemWatchers for new UploadSettings where DataExtractor is NONE
+				CreateNewFileSystemWatchers(isService);
+			}
 		}
 
 		private static void ChangeAndRemoveFileSystemWatchers()

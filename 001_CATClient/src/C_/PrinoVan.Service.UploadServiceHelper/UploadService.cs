@@ -55,7 +55,7 @@ namespace PrinoVan.Service.UploadServiceHelper
 			// Wait for SetupProxyTask first
 			await App.SetupProxyTask;
 
-			var response = await _httpClient.GetAsync(GetOdooUri(interfaceToken, URL_POSTFIX_START));
+			using var response = await _httpClient.GetAsync(GetOdooUri(interfaceToken, URL_POSTFIX_START));
 			switch (response.StatusCode)
 			{
 				// OK
@@ -83,7 +83,7 @@ namespace PrinoVan.Service.UploadServiceHelper
 			var queryParams = GetUriParams(uploadUri.Query); // Get query params from the uri
 			var uploadUriWithoutQuery = new Uri(uploadUri.GetComponents(UriComponents.Scheme | UriComponents.Host | UriComponents.Port | UriComponents.Path, UriFormat.UriEscaped)); // Remove the query params from the uri
 
-			using (var fileStreamContent = new StreamContent(new FileStream(filePath, FileMode.Open)))
+			using (var fileStreamContent = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read)))
 			using (var formData = new MultipartFormDataContent())
 			{
 				// Add query params to form data:
@@ -124,7 +124,7 @@ namespace PrinoVan.Service.UploadServiceHelper
 				var defaultProxy = System.Net.WebRequest.DefaultWebProxy?.GetProxy(uploadUriWithoutQuery);
 				System.Diagnostics.Debug.WriteLine($@"Default Proxy: {defaultProxy}");
 
-				var response = await _httpClient.PostAsync(uploadUriWithoutQuery, formData);
+				using var response = await _httpClient.PostAsync(uploadUriWithoutQuery, formData);
 				if (new[] { System.Net.HttpStatusCode.SeeOther, System.Net.HttpStatusCode.MovedPermanently, System.Net.HttpStatusCode.Found }.Contains(response.StatusCode))
 				{
 					var location = response.Headers.Location;
@@ -137,9 +137,9 @@ namespace PrinoVan.Service.UploadServiceHelper
 				}
 
 				// Body as string
-				var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+				using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
 				var errorString = await reader.ReadToEndAsync();
-				errorString = Regex.Replace(errorString.Replace("\n", ""), @"(<br?/>)|(</p>)", "\n", RegexOptions.IgnoreCase);
+				errorString = Regex.Replace(errorString.Replace("\n", ""), @"(<br\s*/?>)|(</p>)", "\n", RegexOptions.IgnoreCase);
 				errorString = Regex.Replace(errorString, @"<[^>]+>", "");
 				errorString = Regex.Replace(errorString, @" +", " ");
 

@@ -27,7 +27,7 @@ namespace PrinoVan.Service.UploadServiceHelper
             ProcessAction = processAction;
             FileUseDelay = fileUseDelay ?? TimeSpan.FromSeconds(30);
 
-            if (!UploadSetting.DontMoveFiles && System.IO.Path.GetDirectoryName(UploadSetting.ProcessedTargetPath).StartsWith(UploadSetting.SourcePath))
+            if (!UploadSetting.DontMoveFiles && (System.IO.Path.GetFullPath(UploadSetting.ProcessedTargetPath) + System.IO.Path.DirectorySeparatorChar).StartsWith(System.IO.Path.GetFullPath(UploadSetting.SourcePath).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException($"Target dir for processed files {UploadSetting.ProcessedTargetPath} is contained in source path {UploadSetting.SourcePath}");
             }

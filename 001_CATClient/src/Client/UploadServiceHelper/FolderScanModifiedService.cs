@@ -113,6 +113,7 @@ namespace PrinoVan.Service.UploadServiceHelper
         {
             var files = new System.Collections.Generic.Dictionary<DateTime, System.Collections.Generic.List<System.IO.FileInfo>>();
             var now = DateTime.Now;
+            var firstSkippedWriteTime = DateTime.MaxValue; // files from here on wait, so that ChangeTime does not pass a skipped file
 
             foreach (var f in System.IO.Directory.EnumerateFiles(sourcePath, "*.*", System.IO.SearchOption.AllDirectories))
             {
@@ -134,9 +135,13 @@ namespace PrinoVan.Service.UploadServiceHelper
 
                     files[fi.LastWriteTime].Add(fi);
                 }
+                else if (fi.LastWriteTime > this.ChangeTime && fi.LastWriteTime < firstSkippedWriteTime)
+                {
+                    firstSkippedWriteTime = fi.LastWriteTime;
+                }
             }
 
-            foreach (var writeTime in files.Keys.OrderBy(t => t))
+            foreach (var writeTime in files.Keys.Where(t => t < firstSkippedWriteTime).OrderBy(t => t))
             {
                 Policy
                     .Handle<System.IO.IOException>()
