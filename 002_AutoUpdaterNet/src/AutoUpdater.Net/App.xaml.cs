@@ -11,9 +11,7 @@ namespace AutoUpdater.Net
     {
         public App()
         {
-            EventLogTraceListener eventLogTraceListener = new EventLogTraceListener("Application");
-            TraceListener traceListener = eventLogTraceListener;
-            Trace.Listeners.Add(traceListener);
+            Trace.Listeners.Add(new EventLogTraceListener("Application"));
             Trace.AutoFlush = true;
             Debug.AutoFlush = true;
 

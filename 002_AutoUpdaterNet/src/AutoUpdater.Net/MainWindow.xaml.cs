@@ -3,7 +3,7 @@ using System.Windows;
 namespace AutoUpdater.Net
 {
     /// <summary>
-    /// Interaction logic for UpdateReadyWindow.xaml
+    /// Interaction logic for MainWindow.xaml
     /// </summary>
     public partial class MainWindow : Window
     {

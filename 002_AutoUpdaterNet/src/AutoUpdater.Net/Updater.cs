@@ -225,7 +225,7 @@ namespace AutoUpdater.Net
                 // Append Machine|Domain|Username|OS Version
                 appCastUrl += $"|{Environment.UserDomainName}";
                 appCastUrl += $"|{Environment.UserName}";
-                appCastUrl += $"|{Environment.OSVersion.ToString()}";
+                appCastUrl += $"|{Environment.OSVersion}";
             }
 
             return appCastUrl;
@@ -292,8 +292,7 @@ namespace AutoUpdater.Net
 
                     if (currentVersionNode != null)
                     {
-                        string currentVersion = currentVersionNode.InnerText;
-                        updateInfo.CurrentVersion = new Version(currentVersion);
+                        updateInfo.CurrentVersion = new Version(currentVersionNode.InnerText);
                     }
                     else
                     {
@@ -309,7 +308,7 @@ namespace AutoUpdater.Net
                     XmlNode urlNode = itemNode.SelectSingleNode("url");
                     updateInfo.DownloadURL = urlNode != null ? new Uri(urlNode.InnerText) : null;
 
-                    if (IntPtr.Size.Equals(8))
+                    if (Environment.Is64BitProcess)
                     {
                         // 64-bit: Override 
                         XmlNode url64Node = itemNode.SelectSingleNode("url64");
@@ -363,10 +362,10 @@ namespace AutoUpdater.Net
             return downloadTask.Task;
         }
 
-        private static bool ProgramIsRunning(string FullPath)
+        private static bool ProgramIsRunning(string fullPath)
         {
-            string dirname = Path.GetDirectoryName(FullPath);
-            string name = Path.GetFileNameWithoutExtension(FullPath).ToLower();
+            string dirname = Path.GetDirectoryName(fullPath);
+            string name = Path.GetFileNameWithoutExtension(fullPath).ToLower();
             bool isRunning = false;
 
             foreach (Process process in Process.GetProcessesByName(name))
@@ -430,7 +429,7 @@ namespace AutoUpdater.Net
                 {
                     Process.Start(startInfo);
 
-                    // terminaing this process is left to the external downloaded application
+                    // terminating this process is left to the external downloaded application
                     UpdateStartedAction?.Invoke();
                 }
                 catch (Exception ex)
