@@ -20,8 +20,8 @@ namespace PrinoVan.Service.BackgroundTasks
         {
             if (App.IsInteractive)
             {
-                using var managerKey = Registry.CurrentUser;
-                HandlePathInRegistryKey(managerKey);
+                using var currentUserKey = Registry.CurrentUser;
+                HandlePathInRegistryKey(currentUserKey);
             }
             else
             {
@@ -31,8 +31,8 @@ namespace PrinoVan.Service.BackgroundTasks
 
         private static string SearchPdf24RegistryPath(string subKeyPath)
         {
-            using RegistryKey currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using RegistryKey windowsUninstallKey = currentUserKey.OpenSubKey(subKeyPath);
+            using RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey windowsUninstallKey = localMachineKey.OpenSubKey(subKeyPath);
             if (windowsUninstallKey == null)
             {
                 return null;
@@ -65,8 +65,8 @@ namespace PrinoVan.Service.BackgroundTasks
 
         private static bool IsPdf24RegistryPathCorrect(string registryPath)
         {
-            using RegistryKey currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using RegistryKey uninstallKey = currentUserKey.OpenSubKey(registryPath);
+            using RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey uninstallKey = localMachineKey.OpenSubKey(registryPath);
             return uninstallKey != null;
         }
 
@@ -188,7 +188,7 @@ namespace PrinoVan.Service.BackgroundTasks
                 return;
             }
 
-            var oldValue = (string)registryKey.GetValue("CAT Client");
+            var oldValue = (string)registryKey.GetValue(App.STARTUP_REG_VALUE_NAME);
 
             if (oldValue == null)
             {
@@ -207,7 +207,7 @@ namespace PrinoVan.Service.BackgroundTasks
                 return;
             }
 
-            registryKey.SetValue("CAT Client", newValue);
+            registryKey.SetValue(App.STARTUP_REG_VALUE_NAME, newValue);
             Debug.WriteLine("Updated CAT Autostart to start CAT Launcher. User: " + userKey.Name + ". Previous value: \"" + oldValue + "\"; New Value: \"" + newValue + "\"");
         }
 

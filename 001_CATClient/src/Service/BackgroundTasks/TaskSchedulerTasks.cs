@@ -37,9 +37,9 @@ namespace PrinoVan.Service.BackgroundTasks
       await BackgroundTaskHelper.ExecuteBackgroundTaskAsync( CheckClientConfigurations ); // if updates exist, download config files
       await BackgroundTaskHelper.ExecuteBackgroundTaskAsync( CheckForUpdate ); // no further task should run after this, because it ends if updates exist
       BackgroundTaskHelper.ExecuteBackgroundTask( SetupCATClientAutoStart ); // because the config file update can contain URL
-      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupChromiumExtension( "Google\\Chrome", ( IoC.ConfigurationProvider.Instance ).EnableChromePdfExtension ), "SetupChromiumExtension" );
-      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupChromiumExtension( "Microsoft\\Edge", ( IoC.ConfigurationProvider.Instance ).EnableChromePdfExtension ), "SetupChromiumExtension" );
-      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupFirefoxExtension( ( IoC.ConfigurationProvider.Instance ).EnableChromePdfExtension ), "SetupFirefoxExtension" );
+      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupChromiumExtension( "Google\\Chrome", IoC.ConfigurationProvider.Instance.EnableChromePdfExtension ), "SetupChromiumExtension" );
+      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupChromiumExtension( "Microsoft\\Edge", IoC.ConfigurationProvider.Instance.EnableChromePdfExtension ), "SetupChromiumExtension" );
+      BackgroundTaskHelper.ExecuteBackgroundTask( () => SetupFirefoxExtension( IoC.ConfigurationProvider.Instance.EnableChromePdfExtension ), "SetupFirefoxExtension" );
       BackgroundTaskHelper.ExecuteBackgroundTask( () => DeleteAnyDesk(), "DeleteAnyDesk" );
 
       // Tasks that don't have to follow a sequence and can execute concurrently
@@ -140,7 +140,7 @@ namespace PrinoVan.Service.BackgroundTasks
       Debug.WriteLine( "Setting CAT Client AutoStart" );
       using ( var key = Registry.LocalMachine.OpenSubKey( "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true ) )
       {
-        key.SetValue( "CAT Client", $"\"{MiscUtils.GetLauncherPathOrAppPath()}\" /autostart" );
+        key.SetValue( App.STARTUP_REG_VALUE_NAME, $"\"{MiscUtils.GetLauncherPathOrAppPath()}\" /autostart" );
       }
     }
 
@@ -162,15 +162,13 @@ namespace PrinoVan.Service.BackgroundTasks
       }
       using ( policy )
       {
-        const string EXTENSION_ID = "bigcaoimabgfhhnenfdielhpnndcejka";
-
         // Update the ExtensionSettings, adding the extension ID
         var existingExtensionSettings = (string) policy.GetValue( "ExtensionSettings", "" );
         var additionalSettings = new JObject
                 {
                     new JProperty( "*", new JObject( new JProperty( "install_sources", new JArray( updateRedirect ) ) ) ),
                     new JProperty(
-                        EXTENSION_ID,
+                        App.CHROMIUM_EXTENSION_ID,
                         new JObject(
                             new JProperty( "installation_mode", install ? "normal_installed" : "removed" ),
                             new JProperty( "update_url", updateManifestUrl ),
@@ -190,11 +188,11 @@ namespace PrinoVan.Service.BackgroundTasks
         // Find element in AutoLaunchProtocolsFromOrigins that contains protocol set to "ilxclient" and update
         // Create AutoLaunchProtocolsFromOrigins if it didn't exist
         var existingOrigins = (string) policy.GetValue( "AutoLaunchProtocolsFromOrigins", "" );
-        var additionalProtocols = new JArray();
+        var autoLaunchProtocols = new JArray();
 
         try
         {
-          additionalProtocols = JArray.Parse( existingOrigins );
+          autoLaunchProtocols = JArray.Parse( existingOrigins );
         }
         catch ( Exception e )
         {
@@ -202,18 +200,18 @@ namespace PrinoVan.Service.BackgroundTasks
           Debug.WriteLine( e );
         }
 
-        JToken existingCATProtocol = additionalProtocols.Where( i => i.Children<JProperty>().Where( j => j.Name == "protocol" && j.Value.ToString() == "ilxclient" ).Count() > 0 ).FirstOrDefault();
-        var targetExtensionIds = new JArray( "chrome-extension://" + EXTENSION_ID + "/", "chrome-extension://mehcpbmcdcccbkdfhmamhehmabejkejb/" );
+        JToken existingCATProtocol = autoLaunchProtocols.Where( i => i.Children<JProperty>().Where( j => j.Name == "protocol" && j.Value.ToString() == "ilxclient" ).Count() > 0 ).FirstOrDefault();
+        var targetExtensionIds = new JArray( App.CHROMIUM_EXTENSION_URL, App.CHROMIUM_WEBSTORE_EXTENSION_URL );
         if ( existingCATProtocol != null )
         {
           existingCATProtocol[ "allowed_origins" ] = targetExtensionIds;
         }
         else
         {
-          additionalProtocols.Add( new JObject { new JProperty( "allowed_origins", targetExtensionIds ), new JProperty( "protocol", "ilxclient" ) } );
+          autoLaunchProtocols.Add( new JObject { new JProperty( "allowed_origins", targetExtensionIds ), new JProperty( "protocol", "ilxclient" ) } );
         }
 
-        var newOrigins = additionalProtocols.ToString();
+        var newOrigins = autoLaunchProtocols.ToString();
 
         if ( newOrigins != existingOrigins )
         {
@@ -248,7 +246,7 @@ namespace PrinoVan.Service.BackgroundTasks
         var additionalSettings = new JObject
                 {
                     new JProperty(
-                        "{5dbc4244-0d07-42c6-9ca1-3242a38a3a69}",
+                        App.FIREFOX_EXTENSION_ID,
                         new JObject(
                             new JProperty( "installation_mode", install ? "normal_installed" : "blocked" ),
                             new JProperty( "install_url", installUrl ) ) )
@@ -345,12 +343,12 @@ namespace PrinoVan.Service.BackgroundTasks
       Debug.WriteLine( $"Creating native messaging host for: {browserKey}" );
       using ( RegistryKey localKey = RegistryKey.OpenBaseKey( RegistryHive.LocalMachine, RegistryView.Registry64 ) )
       using ( RegistryKey software = localKey.OpenSubKey( "SOFTWARE", true ) )
-      using ( RegistryKey chrome = MiscUtils.OpenOrCreateSubKey( software, $@"{browserKey}\NativeMessagingHosts" ) )
-      using ( RegistryKey ccManager = MiscUtils.OpenOrCreateSubKey( chrome, @"de.bravera.cat.native_message_host" ) )
+      using ( RegistryKey nativeMessagingHostsKey = MiscUtils.OpenOrCreateSubKey( software, $@"{browserKey}\NativeMessagingHosts" ) )
+      using ( RegistryKey nativeMessageHostKey = MiscUtils.OpenOrCreateSubKey( nativeMessagingHostsKey, @"de.bravera.cat.native_message_host" ) )
       {
         var value = Path.Combine( browserExtensionBasePath, nativeMessageHostFilename );
         Debug.WriteLine( $"Setting value to: {value}" );
-        ccManager.SetValue( "", value );
+        nativeMessageHostKey.SetValue( "", value );
       }
     }
 
@@ -491,16 +489,16 @@ namespace PrinoVan.Service.BackgroundTasks
     {
       //Remover componente AnyDesk do instalador do SIC (CAT-Client)
       using ( RegistryKey localKey = RegistryKey.OpenBaseKey( RegistryHive.LocalMachine, RegistryView.Registry64 ) )
-      using ( RegistryKey software = localKey.OpenSubKey( @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{1CC60A35-9EA7-4033-8029-C672A77E5E5C}_is1", true ) )
+      using ( RegistryKey catInstallerKey = localKey.OpenSubKey( @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{1CC60A35-9EA7-4033-8029-C672A77E5E5C}_is1", true ) )
       {
-        if ( software == null )
+        if ( catInstallerKey == null )
         {
           Debug.WriteLine( "CAT installer registry key is null" );
           return;
         }
 
-        RemoveAnyDeskFromSelected( software );
-        AddAnyDeskToDeselected( software );
+        RemoveAnyDeskFromSelected( catInstallerKey );
+        AddAnyDeskToDeselected( catInstallerKey );
       }
     }
 
@@ -529,8 +527,8 @@ namespace PrinoVan.Service.BackgroundTasks
         return;
       }
 
-      var deselectedComponent = deselectedComponents.Split( ',' );
-      var anydeskComponentDeselected = deselectedComponent.Contains( "anydesk" );
+      var components = deselectedComponents.Split( ',' );
+      var anydeskComponentDeselected = components.Contains( "anydesk" );
       if ( !anydeskComponentDeselected )
       {
         var toAppend = "anydesk";
@@ -577,8 +575,7 @@ namespace PrinoVan.Service.BackgroundTasks
     {
       try
       {
-        TaskService instance = TaskService.Instance;
-        using ( Microsoft.Win32.TaskScheduler.Task task = instance.GetTask( "CAT Client" ) )
+        using ( Microsoft.Win32.TaskScheduler.Task task = TaskService.Instance.GetTask( "CAT Client" ) )
         {
           if ( task == null )
           {

@@ -101,7 +101,7 @@ namespace PrinoVan.Service.DownloadServiceHelper
                 foreach (var kvp in innerRecords.Properties)
                 {
                     var rec = (Record)kvp.Value;
-                    XmlSerializer.SerializeRecord(rec, stream, depth + 1, ((Record)pair.Value).DisplayName);
+                    XmlSerializer.SerializeRecord(rec, stream, depth + 1, innerRecords.DisplayName);
                     Write(stream, "\n", depth, false);
                 }
             }

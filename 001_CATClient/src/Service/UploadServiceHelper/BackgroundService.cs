@@ -422,23 +422,22 @@ namespace PrinoVan.Service.UploadServiceHelper
 			var yearPath = Path.Combine(processedPath, dateTime.Year.ToString());
 			var monthYearPath = Path.Combine(yearPath, dateTime.Month.ToString("00"));
 			Directory.CreateDirectory(monthYearPath);
-			var pathDestinationFileName = Path.Combine(monthYearPath, Path.GetFileName(sourceName));
-			return pathDestinationFileName;
+			return Path.Combine(monthYearPath, Path.GetFileName(sourceName));
 		}
 
 		public static void MoveDirectory(string source, string target, bool nestWithWriteTimestamp)
 		{
 			var sourcePath = source.TrimEnd('\\', ' ');
 			var targetPath = target.TrimEnd('\\', ' ');
-			var files = Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories).GroupBy(Path.GetDirectoryName);
+			var filesByFolder = Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories).GroupBy(Path.GetDirectoryName);
 			// Only use timestamp for the root directory
-			var targetPath2 = nestWithWriteTimestamp
+			var destinationPath = nestWithWriteTimestamp
 				? GetPathNestedWithTimestamp(Directory.GetLastWriteTime(source), source, Path.GetDirectoryName(targetPath))
 				: targetPath;
-			var targetPath3 = MiscUtils.GetDirectoryNameWithCounter(targetPath2);
-			foreach (var folder in files)
+			var actualDestinationPath = MiscUtils.GetDirectoryNameWithCounter(destinationPath);
+			foreach (var folder in filesByFolder)
 			{
-				var targetFolder = folder.Key.Replace(sourcePath, targetPath3);
+				var targetFolder = folder.Key.Replace(sourcePath, actualDestinationPath);
 				Directory.CreateDirectory(targetFolder);
 				foreach (var file in folder)
 				{

@@ -17,7 +17,6 @@ namespace PrinoVan.Service.UploadServiceHelper
 
         protected override async Task<ScanResult> Scan(CancellationToken ct)
         {
-            var now = DateTime.Now;
             var alreadyProcessedFileCount = 0;
             var lastProgressReport = 0;
             var currentFileIndex = 0;

@@ -20,7 +20,6 @@ namespace PrinoVan.Service.UploadServiceHelper
 
         protected override async Task<ScanResult> Scan(CancellationToken ct)
         {
-            var now = DateTime.Now;
             var alreadyProcessedFileCount = 0;
 
             var directories = Directory.GetDirectories(UploadSetting.SourcePath, "*.*", SearchOption.TopDirectoryOnly);
@@ -99,7 +98,7 @@ namespace PrinoVan.Service.UploadServiceHelper
                     }
                 }
 
-                if (!UploadSetting.DontMoveFiles & moveDirectory)
+                if (!UploadSetting.DontMoveFiles && moveDirectory)
                 {
                     // move already processed directory into processed folder
                     var processedTargetPath = Path.Combine(UploadSetting.ProcessedTargetPath, dirName);

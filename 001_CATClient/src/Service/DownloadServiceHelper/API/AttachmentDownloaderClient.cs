@@ -107,11 +107,11 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
         {
             if (!errorMessage.StartsWith("Invalid field")) return false;
 
-            var quote2Index = errorMessage.IndexOf(fieldNameQuote1);
-            var fieldNameIndex = quote2Index + fieldNameQuote1.Length;
+            var quote1Index = errorMessage.IndexOf(fieldNameQuote1);
+            var fieldNameIndex = quote1Index + fieldNameQuote1.Length;
             var fieldNameEndIndex = errorMessage.IndexOf(fieldNameQuote2, fieldNameIndex + 1);
 
-            if (fieldNameIndex - fieldNameQuote1.Length == -1)
+            if (quote1Index == -1)
             {
                 return fieldNameQuote1 != "'" && RemoveInvalidField(fields, errorMessage, "'", "'");
             }

@@ -133,7 +133,6 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
             Debug.WriteLine($"Getting model data (min: {minDateTime} (UTC); max: {maxDateTime} (UTC))");
             var fields = await GetFields(downloadSetting, null, cancellationToken);
 
-            var fieldList = fields;
             var response = await IoC.AttachmentDownloaderClient.SendAndRemoveInvalidField<JArray>(
                 () => new SearchReadRequest(downloadSetting.Model,
                     new object[]
@@ -142,13 +141,13 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
                         new[] {"write_date", ">", minDateTime.ToString("yyyy-MM-dd HH:mm")}
                     },
                     downloadSetting.SaveModelData
-                        ? fieldList.Select(x => x.Name).ToArray()
+                        ? fields.Select(x => x.Name).ToArray()
                         : new[] {"id", "create_date", "write_date", "display_name"}),
-                fieldList, "'", "'", downloadSetting.HttpsUrl, downloadSetting.Cookie, cancellationToken);
+                fields, "'", "'", downloadSetting.HttpsUrl, downloadSetting.Cookie, cancellationToken);
 
             return response == null
                 ? Array.Empty<Record>()
-                : await Record.Construct((JArray)response, fieldList, downloadSetting, cancellationToken);
+                : await Record.Construct((JArray)response, fields, downloadSetting, cancellationToken);
         }
 
         public static async Task<List<Field>> GetFields(DownloadSetting downloadSetting, string modelOverride,
@@ -204,18 +203,18 @@ namespace PrinoVan.Service.DownloadServiceHelper.API
                 return;
             }
 
-            var (Successful, Stream, ResponseMessage) = await IoC.AttachmentDownloaderClient.TryGetStream(
+            var (successful, stream, responseMessage) = await IoC.AttachmentDownloaderClient.TryGetStream(
                 downloadSetting.HttpsUrl, GetAttachmentFileUrlParams, attachment.Id);
 
-            using (ResponseMessage)
-            using (Stream)
-            if (Successful)
+            using (responseMessage)
+            using (stream)
+            if (successful)
             {
                 using (var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None,
                     4096, true))
                 {
                     Debug.WriteLine($"Downloading attachment (id: {attachment.Id}, name: {attachment.Name})");
-                    await Stream.CopyToAsync(fileStream, 81920, cancellationToken);
+                    await stream.CopyToAsync(fileStream, 81920, cancellationToken);
                 }
 
                 File.SetCreationTime(path, attachment.CreateDate);

@@ -5,11 +5,11 @@ namespace PrinoVan.Service.DownloadServiceHelper.API.JsonRpc
 {
     public class SearchReadRequest : JsonRpcRequest
     {
-        public SearchReadRequest(string model, object[] domain, params string[] fields) : base("web/dataset/call_kw", "call", CreateParameters(model, domain, fields, 0))
+        public SearchReadRequest(string model, object[] domain, params string[] fields) : base(Connector.CallMethodUrlParams, "call", CreateParameters(model, domain, fields, 0))
         {
         }
 
-        public SearchReadRequest(string model, object[] domain, string[] fields, int limit) : base("web/dataset/call_kw", "call", CreateParameters(model, domain, fields, limit))
+        public SearchReadRequest(string model, object[] domain, string[] fields, int limit) : base(Connector.CallMethodUrlParams, "call", CreateParameters(model, domain, fields, limit))
         {
         }
 

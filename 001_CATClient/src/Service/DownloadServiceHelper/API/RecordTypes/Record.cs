@@ -73,16 +73,7 @@ namespace PrinoVan.Service.DownloadServiceHelper.API.RecordTypes
                         record.Add(field.Name, await ConstructInnerRecords(field, property, downloadSetting, cancellationToken));
                         break;
                     case RelationType.Many2One:
-                        if (property.Value is JArray)
-                        {
-                            var tempField = new Many2OneField(property.Value);
-                            record.Add(field.Name, tempField);
-                        }
-                        else
-                        {
-                            record.Add(field.Name, new Many2OneField(property.Value));
-                        }
-
+                        record.Add(field.Name, new Many2OneField(property.Value));
                         break;
                     case RelationType.Many2Many:
                         record.Add(field.Name, string.Join(",", property.Value));
