@@ -106,7 +106,7 @@ namespace PrinoVan.Service
 
             foreach (var queue in configuration.LprPrinterQueues)
             {
-                if (!configuration.TcpPrinterConfigs.Any(x => x is LprTcpPrinterConfig arg && arg.QueueName == queue.Key))
+                if (!configuration.TcpPrinterConfigs.Any(x => x is LprTcpPrinterConfig lprConfig && lprConfig.QueueName == queue.Key))
                 {
                     configuration.TcpPrinterConfigs.Add(new LprTcpPrinterConfig
                     {
@@ -116,11 +116,11 @@ namespace PrinoVan.Service
                 }
             }
 
-            if (TcpPrinterProtocolUtils.IsRaw(configuration.TcpPrinterProtocol) && !configuration.TcpPrinterConfigs.Any(x => x is RawTcpPrinterConfig { IncomingPort: 9100 }))
+            if (TcpPrinterProtocolUtils.IsRaw(configuration.TcpPrinterProtocol) && !configuration.TcpPrinterConfigs.Any(x => x is RawTcpPrinterConfig { IncomingPort: TcpPrinterProtocolUtils.RAW_PORT }))
             {
                 configuration.TcpPrinterConfigs.Add(new RawTcpPrinterConfig
                 {
-                    IncomingPort = 9100,
+                    IncomingPort = TcpPrinterProtocolUtils.RAW_PORT,
                     InterfaceToken = PrinterSetting.DefaultCatPrinter?.InterfaceToken
                 });
             }

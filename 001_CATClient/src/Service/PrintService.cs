@@ -121,7 +121,7 @@ namespace PrinoVan.Service
             printerSettings.PrinterName = printerName;
 
             // Pointer to a printer object
-            IntPtr lpDeviceName = (IntPtr)0;
+            IntPtr hPrinter = (IntPtr)0;
 
             PRINTER_DEFAULTS def = new PRINTER_DEFAULTS
             {
@@ -131,7 +131,7 @@ namespace PrinoVan.Service
 
             try
             {
-                int rv = OpenPrinterW(printerName, out lpDeviceName, ref def);
+                int rv = OpenPrinterW(printerName, out hPrinter, ref def);
 
                 if (rv == 0)
                 {
@@ -148,12 +148,12 @@ namespace PrinoVan.Service
 
                 DOC_INFO_1 di = new DOC_INFO_1
                 {
-                    pDataType = GetPrinterDataType(lpDeviceName)
+                    pDataType = GetPrinterDataType(hPrinter)
                 };
 
                 di.pDocName = fileName;
 
-                uint rc = StartDocPrinterW(lpDeviceName, 1, ref di);
+                uint rc = StartDocPrinterW(hPrinter, 1, ref di);
 
                 if (rc == 0)
                 {
@@ -174,7 +174,7 @@ namespace PrinoVan.Service
                     {
                         try
                         {
-                            StartPagePrinter(lpDeviceName);
+                            StartPagePrinter(hPrinter);
 
                             // Write pages
                             byte[] pages = new byte[1048576]; // 1 MB
@@ -182,7 +182,7 @@ namespace PrinoVan.Service
                             while ((bytesRead = fs.Read(pages, 0, pages.Length)) != 0)
                             {
                                 int bytesWritten = 0;
-                                int rw = WritePrinter(lpDeviceName, pages, bytesRead, ref bytesWritten);
+                                int rw = WritePrinter(hPrinter, pages, bytesRead, ref bytesWritten);
 
                                 if (rw == 0)
                                 {
@@ -201,18 +201,18 @@ namespace PrinoVan.Service
                         }
                         finally
                         {
-                            EndPagePrinter(lpDeviceName);
+                            EndPagePrinter(hPrinter);
                         }
                     }
                 }
                 finally
                 {
-                    EndDocPrinter(lpDeviceName);
+                    EndDocPrinter(hPrinter);
                 }
             }
             finally
             {
-                ClosePrinter(lpDeviceName);
+                ClosePrinter(hPrinter);
                 Marshal.FreeHGlobal(def.pDevMode);
             }
         }
@@ -246,11 +246,7 @@ namespace PrinoVan.Service
 
                 var info = Marshal.PtrToStructure<DRIVER_INFO_3>(buffer);
              
-                var dependentFilesArr = ReadMultiSz(info.pDependentFiles);
-
-                var dependentFiles = dependentFilesArr;
-
-                return dependentFiles;
+                return ReadMultiSz(info.pDependentFiles);
             }
             finally
             {

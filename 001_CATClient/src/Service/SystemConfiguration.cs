@@ -73,7 +73,7 @@ namespace PrinoVan.Service
             var systemSettings = LoadSettings(GetSettingsFullPath(), out var createdNew);
             CopySettingsFromConfiguration(systemSettings, createdNew);
 
-            // Prior to version 2.3.2 the password was saved in plaintext: encrypt it for the machine, as every writer does now
+            // Prior to version 2.3.2 the password was saved in plaintext: encrypt it for the machine, as every writer does
             if (systemSettings.ProxyPassword?.Length < 50)
             {
                 systemSettings.ProxyPassword = PasswordUtils.EncryptPasswordIfPossible(systemSettings.ProxyPassword, System.Security.Cryptography.DataProtectionScope.LocalMachine);

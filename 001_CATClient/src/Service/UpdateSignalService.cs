@@ -75,17 +75,17 @@ namespace PrinoVan.Service
             var newVersionStr = File.ReadAllText(versionFilePath);
             var newVersionStrSplit = newVersionStr.Split('\\');
             newVersionStr = newVersionStrSplit[0];
-            var newVersion1 = new Version(newVersionStr);
+            var installedVersion = new Version(newVersionStr);
             var currentVersion = Assembly.GetAssembly(typeof(UpdateSignalService)).GetName().Version;
 
-            if (newVersion1 > currentVersion)
+            if (installedVersion > currentVersion)
             {
-                Debug.WriteLine($"New version installed. Current: {currentVersion}; New: {newVersion1}");
-                newVersion = newVersion1;
+                Debug.WriteLine($"New version installed. Current: {currentVersion}; New: {installedVersion}");
+                newVersion = installedVersion;
                 return true;
             }
 
-            Debug.WriteLine($"No new version installed. Current: {currentVersion}; Newest: {newVersion1}");
+            Debug.WriteLine($"No new version installed. Current: {currentVersion}; Newest: {installedVersion}");
             newVersion = null;
             return false;
         }

@@ -64,9 +64,9 @@ namespace PrinoVan.Service.Nfc
             int bitmapWidth = bitmap.Width;
             int bitmapHeight = bitmap.Height;
             int[] bitmapData = GetPixels(bitmap);
-            int[] bluePixels = new int[bitmapWidth * bitmapHeight];
-            int[] greenPixels = new int[bitmapWidth * bitmapHeight];
             int[] redPixels = new int[bitmapWidth * bitmapHeight];
+            int[] greenPixels = new int[bitmapWidth * bitmapHeight];
+            int[] bluePixels = new int[bitmapWidth * bitmapHeight];
             int[] distancePixels = new int[bitmapWidth * bitmapHeight];
             int[] colorPixels = new int[bitmapWidth * bitmapHeight];
             int[] resultPixels = new int[bitmapWidth * bitmapHeight];
@@ -78,9 +78,9 @@ namespace PrinoVan.Service.Nfc
                     int i = bitmapWidth * y + x;
                     int color = bitmapData[i];
 
-                    bluePixels[i] = (0xff0000 & color) >> 16;
+                    redPixels[i] = (0xff0000 & color) >> 16;
                     greenPixels[i] = (0xff00 & color) >> 8;
-                    redPixels[i] = 0xff & color;
+                    bluePixels[i] = 0xff & color;
                 }
             }
 
@@ -90,20 +90,20 @@ namespace PrinoVan.Service.Nfc
                 {
                     int tmp = 0xFF;
                     int j = bitmapWidth * y + x;
-                    if (bluePixels[j] > 150 && greenPixels[j] < 150 && redPixels[j] < 200)
+                    if (redPixels[j] > 150 && greenPixels[j] < 150 && bluePixels[j] < 200)
                     {
-                        tmp = bluePixels[j + 1];
-                        if (greenPixels[j + 1] < 150 && tmp > 150 && redPixels[j + 1] < 200)
+                        tmp = redPixels[j + 1];
+                        if (greenPixels[j + 1] < 150 && tmp > 150 && bluePixels[j + 1] < 200)
                         {
                             int index = y - 1;
-                            tmp = bluePixels[(bitmapWidth * index) + x + 1];
-                            if (greenPixels[(bitmapWidth * index) + x + 1] < 150 && tmp > 150 && redPixels[(bitmapWidth * index) + x + 1] < 200)
+                            tmp = redPixels[(bitmapWidth * index) + x + 1];
+                            if (greenPixels[(bitmapWidth * index) + x + 1] < 150 && tmp > 150 && bluePixels[(bitmapWidth * index) + x + 1] < 200)
                             {
-                                tmp = bluePixels[bitmapWidth * index + x];
-                                if (greenPixels[bitmapWidth * index + x] < 150 && tmp > 150 && redPixels[bitmapWidth * index + x] < 200)
+                                tmp = redPixels[bitmapWidth * index + x];
+                                if (greenPixels[bitmapWidth * index + x] < 150 && tmp > 150 && bluePixels[bitmapWidth * index + x] < 200)
                                 {
-                                    tmp = bluePixels[bitmapWidth * index + x - 1];
-                                    if (greenPixels[bitmapWidth * index + x - 1] < 150 && tmp > 150 && redPixels[bitmapWidth * index + x - 1] < 200)
+                                    tmp = redPixels[bitmapWidth * index + x - 1];
+                                    if (greenPixels[bitmapWidth * index + x - 1] < 150 && tmp > 150 && bluePixels[bitmapWidth * index + x - 1] < 200)
                                     {
                                         bitmapData[j] = (tmp << 0x10) | -16777216 | (0 << 8) | 0;
                                         colorPixels[j] = -16777216;

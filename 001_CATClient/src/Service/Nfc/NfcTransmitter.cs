@@ -12,7 +12,7 @@ namespace PrinoVan.Service.Nfc
 {
     public class NfcTransmitter
     {
-        private const byte EXPECTED_NFC_CHIP_ERROR = (byte)0;
+        private const byte EXPECTED_NFC_CHIP_ERROR = 0;
 
         private const ushort EXPECTED_READER_ERROR = 0x9000;
 

@@ -97,16 +97,15 @@ namespace PrinoVan.Service.PrinterManager {
         }
 
         private static string GetPathOrNullBySearching() {
-            var wow6432Node = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-            var normalProgrames = MiscUtils.GetProgramFilesPath();
+            var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            var programFiles = MiscUtils.GetProgramFilesPath();
             var pathsToTest = new[] {
-                Path.Combine(wow6432Node, "CAT-Client", "clawpdf"),
-                Path.Combine(normalProgrames, "CAT-Client", "clawpdf"),
-                Path.Combine(wow6432Node, "clawpdf"),
-                Path.Combine(normalProgrames, "clawpdf")
+                Path.Combine(programFilesX86, "CAT-Client", "clawpdf"),
+                Path.Combine(programFiles, "CAT-Client", "clawpdf"),
+                Path.Combine(programFilesX86, "clawpdf"),
+                Path.Combine(programFiles, "clawpdf")
             };
-            var result = pathsToTest.Where(Directory.Exists).OrderByDescending(x => Directory.GetLastWriteTime(x)).FirstOrDefault();
-            return result;
+            return pathsToTest.Where(Directory.Exists).OrderByDescending(x => Directory.GetLastWriteTime(x)).FirstOrDefault();
         }
 
         protected override void DoAdditionalWorkAfter() {
@@ -183,15 +182,15 @@ namespace PrinoVan.Service.PrinterManager {
                     return;
                 }
                 var subKeyNames = profilesKey.GetSubKeyNames();
-                var isFirst = false;
+                var keptFirst = false;
                 foreach (var subKeyName in subKeyNames) {
                     using (var subKey = profilesKey.OpenSubKey(subKeyName)) {
                         if (!IsDefaultProfile(subKey) && IsCATProfile(subKey)) {
-                            if (isFirst) {
+                            if (keptFirst) {
                                 profilesKey.DeleteSubKeyTree(subKeyName);
                                 Debug.WriteLine($"Removed profile key {subKeyName}");
                             }
-                            isFirst = true;
+                            keptFirst = true;
                         }
                     }
                 }
@@ -223,8 +222,8 @@ namespace PrinoVan.Service.PrinterManager {
 
 
         protected override bool IsInstalledCATPrinter(string printerName) {
-            using (var firstSettingsKey = MiscUtils.GetFirstUserKey(false)) { 
-                using (var printerMappingsKey = firstSettingsKey?.OpenSubKey(@"Software\clawSoft\clawPDF\Settings\ApplicationSettings\PrinterMappings")) {
+            using (var firstUserKey = MiscUtils.GetFirstUserKey(false)) { 
+                using (var printerMappingsKey = firstUserKey?.OpenSubKey(@"Software\clawSoft\clawPDF\Settings\ApplicationSettings\PrinterMappings")) {
                     if (printerMappingsKey == null) {
                         return false;
                     }

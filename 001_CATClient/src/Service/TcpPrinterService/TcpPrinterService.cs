@@ -90,7 +90,7 @@ namespace PrinoVan.Service.TcpPrinterService
             int port;
 
             var rawTcpPrinterConfig = tcpPrinterConfig as RawTcpPrinterConfig;
-            port = rawTcpPrinterConfig != null ? rawTcpPrinterConfig.IncomingPort : 515;
+            port = rawTcpPrinterConfig != null ? rawTcpPrinterConfig.IncomingPort : TcpPrinterProtocolUtils.LPR_PORT;
 
             TcpListener listener;
 
@@ -155,8 +155,8 @@ namespace PrinoVan.Service.TcpPrinterService
         {
             using (var printStream = new RawPrintStream(incoming, config))
             {
-                var filePath = GetRandomFileName();
-                await SaveAndUpload(filePath, printStream, null, config);
+                var fileName = GetRandomFileName();
+                await SaveAndUpload(fileName, printStream, null, config);
             }
         }
 
@@ -309,7 +309,7 @@ namespace PrinoVan.Service.TcpPrinterService
 
                         var interfaceToken = File.ReadAllText(failedUploadFileName);
 
-                        var result = await UploadFile(file.ToString(), interfaceToken, true);
+                        var result = await UploadFile(file, interfaceToken, true);
                         if (result)
                             File.Delete(failedUploadFileName);
                     }

@@ -47,7 +47,7 @@ namespace PrinoVan.Service.TcpPrinterService
                 true,
                 $"create CATClientTCPPrinterService start= delayed-auto DisplayName= \"CAT Client TCP Printer Service\" binPath= \"{Process.GetCurrentProcess().MainModule.FileName} /tcpPrinterService /r\"", "install",
                 "description CATClientTCPPrinterService \"CAT TCP Printer Service. Support: support@bravera.de\"", "change the description of the",
-                $"start CATClientTCPPrinterService", "start");
+                "start CATClientTCPPrinterService", "start");
         }
 
         private static int UninstallService()
@@ -106,11 +106,11 @@ namespace PrinoVan.Service.TcpPrinterService
         {
             App.SetupProxy().GetAwaiter().GetResult();
 
-            var service1 = new TcpPrinterService();
+            var tcpPrinterService = new TcpPrinterService();
             if (Debugger.IsAttached)
-                service1.TestService();
+                tcpPrinterService.TestService();
             else if (arg == null)
-                ServiceBase.Run(service1);
+                ServiceBase.Run(tcpPrinterService);
             else
             {
                 var service = new ServiceController(TcpPrinterService.SERVICE_NAME);

@@ -241,7 +241,7 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
 
             Debug.WriteLine("Starting to forward between Passthrough Server and client");
 
-            void ForwardBothWay(NetworkStream readFrom, NetworkStream forwardTo, System.Net.EndPoint readFromRemote, LprDebugLogDirection readFromLogDirection, LprDebugLogDirection forwardToLogDirection)
+            void ForwardOneWay(NetworkStream readFrom, NetworkStream forwardTo, System.Net.EndPoint readFromRemote, LprDebugLogDirection readFromLogDirection, LprDebugLogDirection forwardToLogDirection)
             {
                 byte[] buffer = new byte[BUFFER_SIZE];
                 int bytesRead;
@@ -278,9 +278,9 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
 
             Task[] tasks =
             {
-                Task.Run(() => ForwardBothWay(connectionState.IncomingStream, connectionState.OutgoingStream, connectionState.IncomingClient.Client.RemoteEndPoint, LprDebugLogDirection.FromIncoming,
+                Task.Run(() => ForwardOneWay(connectionState.IncomingStream, connectionState.OutgoingStream, connectionState.IncomingClient.Client.RemoteEndPoint, LprDebugLogDirection.FromIncoming,
                     LprDebugLogDirection.ToOutgoing)),
-                Task.Run(() => ForwardBothWay(connectionState.OutgoingStream, connectionState.IncomingStream, connectionState.OutgoingClient.Client.RemoteEndPoint, LprDebugLogDirection.FromOutgoing,
+                Task.Run(() => ForwardOneWay(connectionState.OutgoingStream, connectionState.IncomingStream, connectionState.OutgoingClient.Client.RemoteEndPoint, LprDebugLogDirection.FromOutgoing,
                     LprDebugLogDirection.ToIncoming))
             };
 

@@ -66,8 +66,7 @@ namespace PrinoVan.Service.TcpPrinterService.Lpr
                 connectionState.ReadNextUntilEnd = false;
                 _receivedControlFileLines = true;
                 connectionState.JobCreationFinished = _receivedControlFileLines && _receivedData;
-                string str = Encoding.ASCII.GetString(buffer);
-                return TryParseControlFileLines(str);
+                return TryParseControlFileLines(Encoding.ASCII.GetString(buffer));
             }
             if (_lastReceived == LastReceived.DataFile)
             {
