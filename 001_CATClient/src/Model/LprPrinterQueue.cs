@@ -40,8 +40,7 @@ namespace PrinoVan.Model
       LprPrinterQueue _editableOriginalState;
       public LprPrinterQueue Clone()
       {
-         LprPrinterQueue c = (LprPrinterQueue)this.MemberwiseClone();
-         return c;
+         return (LprPrinterQueue)this.MemberwiseClone();
       }
 
       public void BeginEdit()

@@ -20,9 +20,9 @@ namespace PrinoVan.Model
             ServerUrl = serverUri;
         }
 
-        private ServerInfo( string countryName, string countryCode, string serverUrl)
+        private ServerInfo( string serverName, string countryCode, string serverUrl)
         {
-            ServerName = countryName;
+            ServerName = serverName;
             CountryCode = countryCode;
             ServerUrl = new Uri( serverUrl);
         }

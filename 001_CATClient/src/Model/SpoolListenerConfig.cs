@@ -41,8 +41,7 @@ namespace PrinoVan.Model
       SpoolListenerConfig _editableOriginalState;
       public SpoolListenerConfig Clone()
       {
-         SpoolListenerConfig c = (SpoolListenerConfig)this.MemberwiseClone();
-         return c;
+         return (SpoolListenerConfig)this.MemberwiseClone();
       }
 
       public void BeginEdit()

@@ -105,7 +105,7 @@ namespace PrinoVan.Model
         private bool m_dontMoveFiles;
 
         /// <summary>
-        /// Alternative new file processing mode: Compare all source files (by name, case-insensitively) to target files, and process only new ones.
+        /// Alternative new file processing mode (with DontMoveFiles): a file is new if it was written after LastUploadTimestamp, instead of by its archive attribute.
         /// </summary>
         public bool UseTimestampToFindNewFiles
         {

@@ -70,7 +70,7 @@ namespace PrinoVan.Utils {
         }
 
         /// <summary>
-        /// this works well when called by <see cref="Service.BackgroundTasks.TaskSchedulerTask"/>
+        /// this works well when called by <see cref="Service.BackgroundTasks.TaskSchedulerTasks"/>
         /// </summary>
         public static string GetLauncherPathOrAppPath() => GetLauncherPathOrNull() ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CATClient.exe");
 

@@ -184,11 +184,11 @@ namespace PrinoVan.Utils
                 ExeConfigFilename = Path.Combine(previousVersionDir, "CATClient.exe.config")
             };
 
-            foreach (var documentSettingsPath in possiblePathsToPreviousSettings)
+            foreach (var roamingUserConfigPath in possiblePathsToPreviousSettings)
             {
-                Debug.WriteLine("Testing config: " + documentSettingsPath);
+                Debug.WriteLine("Testing config: " + roamingUserConfigPath);
 
-                configurationFileMap.RoamingUserConfigFilename = documentSettingsPath;
+                configurationFileMap.RoamingUserConfigFilename = roamingUserConfigPath;
 
                 if (TryGetPreviousSetting(configurationFileMap, "userSettings", new[] { "ProxyUser", "ProxyPassword" },
                     ConfigurationUserLevel.PerUserRoaming, out var proxyUserAndPassword))

@@ -47,8 +47,8 @@ namespace PrinoVan.Utils {
             File.WriteAllLines(jobPath, newArgs);
         }
 
-        public static void DeleteJob(TaskSchedulerJob jobName) {
-            string filePath = GetJobFilePath(jobName);
+        public static void DeleteJob(TaskSchedulerJob job) {
+            string filePath = GetJobFilePath(job);
             File.Delete(filePath);
         }
 

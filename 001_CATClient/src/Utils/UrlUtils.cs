@@ -10,12 +10,12 @@ namespace PrinoVan.Utils {
         public const string BROWSER_URL_HANDLER = "ilxclient://browser-pdf/";
 
         public static void CreateUrlHandler() {
-            using (RegistryKey currentUserSoftware = Registry.CurrentUser.OpenSubKey("Software\\Classes", true)) {
-                if (currentUserSoftware == null) {
+            using (RegistryKey currentUserClasses = Registry.CurrentUser.OpenSubKey("Software\\Classes", true)) {
+                if (currentUserClasses == null) {
                     Debug.WriteLine($"Classes key of current user is null");
                     return;
                 }
-                using (RegistryKey urlHandlerKey = currentUserSoftware.OpenOrCreateSubKey(URL_HANDLER))
+                using (RegistryKey urlHandlerKey = currentUserClasses.OpenOrCreateSubKey(URL_HANDLER))
                 using (RegistryKey shellKey = urlHandlerKey.OpenOrCreateSubKey("shell"))
                 using (RegistryKey openKey = shellKey.OpenOrCreateSubKey("open"))
                 using (RegistryKey commandKey = openKey.OpenOrCreateSubKey("command")) {
