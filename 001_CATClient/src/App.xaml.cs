@@ -58,7 +58,7 @@ namespace PrinoVan
         public const string CHROMIUM_WEBSTORE_EXTENSION_URL = "chrome-extension://" + CHROMIUM_WEBSTORE_EXTENSION_ID + "/";
         public const string WEBSTORE_EXTENSION_URL = "https://chromewebstore.google.com/detail/bravera-client/" + CHROMIUM_WEBSTORE_EXTENSION_ID;
 
-        System.Nullable<ShutdownMode> _shutdownModeBeforePrinting;
+        ShutdownMode? _shutdownModeBeforePrinting;
 
         // Keeping track of a tasl
         static Task _setupProxyTask;
@@ -87,7 +87,7 @@ namespace PrinoVan
             AppDomain.CurrentDomain.UnhandledException += UnhandledException;
             var logFileName = MiscUtils.GetFileNameWithCounterWritable(LogFileManager.LogFilePath, out var logfileStream, filePath =>
             {
-                // Reset file if bigger than 500M
+                // Use the next file name if this one is bigger than 500 MB
         	    return File.Exists(filePath) == false || new FileInfo(filePath).Length <= 500000000;
             });
             logfileStream.Position = logfileStream.Length;
@@ -170,7 +170,7 @@ namespace PrinoVan
         {
             if (e.ExceptionObject != null)
             {
-                Debug.WriteLine("Unhandled exception: " + e.ExceptionObject.ToString());
+                Debug.WriteLine("Unhandled exception: " + e.ExceptionObject);
 
                 if (e.ExceptionObject is Exception ex)
                 {
@@ -195,7 +195,7 @@ namespace PrinoVan
             }
             else
             {
-                Debug.WriteLine("Unhandeled exception (null): " + e.ToString());
+                Debug.WriteLine("Unhandeled exception (null): " + e);
             }
 
             if (ExitOnException)
@@ -545,8 +545,7 @@ namespace PrinoVan
             string[] args = LastCommandlineArgs;
             if (args.Length >= 2)
             {
-                string file = args[args.Length - 1];
-                return file;
+                return args[args.Length - 1];
             }
             return null;
         }
@@ -557,7 +556,7 @@ namespace PrinoVan
             if (parameters.TryGetValue("file", out var file))
                 PrintingFilePath = file;
             else
-                PrintingFilePath = null; ;
+                PrintingFilePath = null;
 
             if (parameters.TryGetValue("source_url", out var sourceUrl))
                 PrintingSourceUrl = sourceUrl;

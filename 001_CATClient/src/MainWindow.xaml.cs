@@ -44,7 +44,7 @@ namespace PrinoVan
             this.WhenActivated(disposables =>
             {
                 App.CloseLauncher();
-                this.Title = this.Title + " " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                this.Title = this.Title + " " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
                 ViewModel.AddPrinterButtons(AddPrinterButton);
                 

@@ -32,7 +32,7 @@ namespace AppStub
         void
         Write(
             string
-            x
+            message
         )
         {
             try
@@ -40,12 +40,12 @@ namespace AppStub
                 base.Write(
                     DateTime.Now.ToString(@"o")
                     + ": "
-                    + x
+                    + message
                 );
             }
             catch (Exception ex)
             {
-                Console.WriteLine(x);
+                Console.WriteLine(message);
                 Console.WriteLine(ex.ToString());
             }
         }
@@ -55,7 +55,7 @@ namespace AppStub
         void
         WriteLine(
             string
-            x
+            message
         )
         {
             try
@@ -63,12 +63,12 @@ namespace AppStub
                 base.WriteLine(
                     DateTime.Now.ToString(@"o")
                     + ": "
-                    + x
+                    + message
                 );
             }
             catch (Exception ex)
             {
-                Console.WriteLine(x);
+                Console.WriteLine(message);
                 Console.WriteLine(ex.ToString());
             }
         }

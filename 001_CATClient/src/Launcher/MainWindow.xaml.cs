@@ -58,12 +58,10 @@ namespace AppStub
             var date = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             var logFileName = "cat-client-log-" + Environment.UserDomainName + "-" +
                               Environment.UserName + "-" + date + ".txt";
-            var logFile = GetFileNameWithCounterWritable(
+            GetFileNameWithCounterWritable(
                 Path.Combine(logFileFolder, logFileName), out var fileStream);
             fileStream.Position = fileStream.Length;
-            var listener = new DateTimeTextWriterTraceListener(fileStream);
-
-            Debug.Listeners.Add(listener);
+            Debug.Listeners.Add(new DateTimeTextWriterTraceListener(fileStream));
             Debug.AutoFlush = true;
 
             Debug.WriteLine("CAT Launcher started");
