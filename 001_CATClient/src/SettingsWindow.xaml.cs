@@ -64,7 +64,7 @@ namespace PrinoVan
                         v => v.downloadSettingsListView.ItemsSource)
                     .DisposeWith(disposables);
                         
-                this.OneWayBind(ViewModel, vm => vm.OpenDownlodSettingsEditWindowCommand,
+                this.OneWayBind(ViewModel, vm => vm.OpenDownloadSettingsEditWindowCommand,
                         v => v.newDownloadConfigButton.Command)
                     .DisposeWith(disposables);
                     
@@ -153,7 +153,7 @@ namespace PrinoVan
                 this.Bind(ViewModel, vm => vm.EnableDebugMode,
                         v => v.enableDebugModeCheckBox.IsChecked)
                     .DisposeWith(disposables);
-                this.BindCommand(ViewModel, vm => vm.ManageTaskSchdulerJobsCommand,
+                this.BindCommand(ViewModel, vm => vm.ManageTaskSchedulerJobsCommand,
                         v => v.manageTaskSchedulerJobsButton)
                     .DisposeWith(disposables);
                 this.BindCommand(ViewModel, vm => vm.OpenSystemConfigurationWindowCommand,

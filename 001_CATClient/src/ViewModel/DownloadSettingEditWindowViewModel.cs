@@ -168,9 +168,9 @@ namespace PrinoVan.ViewModel
 
         private bool IsAnyLoginInfoEmpty()
         {
-            return !(!string.IsNullOrWhiteSpace(this.DownloadSetting.Url) &&
-                     !string.IsNullOrWhiteSpace(this.DownloadSetting.Username) &&
-                     !string.IsNullOrWhiteSpace(this.DownloadSetting.Password));
+            return string.IsNullOrWhiteSpace(this.DownloadSetting.Url) ||
+                   string.IsNullOrWhiteSpace(this.DownloadSetting.Username) ||
+                   string.IsNullOrWhiteSpace(this.DownloadSetting.Password);
         }
 
         private async Task RefreshSuggestionsAndSetSelected(DownloadSetting downloadSetting)

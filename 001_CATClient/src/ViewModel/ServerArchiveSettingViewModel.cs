@@ -19,8 +19,7 @@ namespace PrinoVan.ViewModel
 
             EditCommand = ReactiveCommand.Create(() =>
             {
-                var serverArchiveSettingEditWindow = new ServerArchiveSettingEditWindow();
-                serverArchiveSettingEditWindow.ShowDialog(serverArchiveSetting);
+                new ServerArchiveSettingEditWindow().ShowDialog(serverArchiveSetting);
             });
         }
     }

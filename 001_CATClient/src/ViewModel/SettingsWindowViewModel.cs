@@ -45,9 +45,9 @@ namespace PrinoVan.ViewModel
         private readonly ReadOnlyObservableCollection<UploadSettingViewModel> _uploadSettingsViewModels;
         private readonly ReadOnlyObservableCollection<DownloadSettingViewModel> _downloadSettingsViewModels;
         private readonly ReadOnlyObservableCollection<SpoolListenerViewModel> _spoolListenerViewModels;
-        private readonly ReadOnlyObservableCollection<PrinterSettingViewModel> _printerSettings;
-        private readonly ReadOnlyObservableCollection<ServerArchiveSettingViewModel> _serverArchiveSettings;
-        private readonly ReadOnlyObservableCollection<TcpPrinterConfigViewModel> _tcpPrinterConfigs;
+        private readonly ReadOnlyObservableCollection<PrinterSettingViewModel> _printerSettingsViewModels;
+        private readonly ReadOnlyObservableCollection<ServerArchiveSettingViewModel> _serverArchiveSettingsViewModels;
+        private readonly ReadOnlyObservableCollection<TcpPrinterConfigViewModel> _tcpPrinterConfigsViewModels;
 
         private CompositeDisposable _disposables = new CompositeDisposable();
 
@@ -62,9 +62,9 @@ namespace PrinoVan.ViewModel
         public ReadOnlyObservableCollection<UploadSettingViewModel> UploadSettingsViewModels => _uploadSettingsViewModels;
         public ReadOnlyObservableCollection<DownloadSettingViewModel> DownloadSettingsViewModels => _downloadSettingsViewModels;
         public ReadOnlyObservableCollection<SpoolListenerViewModel> SpoolListenerViewModels => _spoolListenerViewModels;
-        public ReadOnlyObservableCollection<PrinterSettingViewModel> PrinterSettingsViewModels => _printerSettings;
-        public ReadOnlyObservableCollection<ServerArchiveSettingViewModel> ServerArchiveSettingsViewModels => _serverArchiveSettings;
-        public ReadOnlyObservableCollection<TcpPrinterConfigViewModel> TcpPrinterConfigsViewModels => _tcpPrinterConfigs;
+        public ReadOnlyObservableCollection<PrinterSettingViewModel> PrinterSettingsViewModels => _printerSettingsViewModels;
+        public ReadOnlyObservableCollection<ServerArchiveSettingViewModel> ServerArchiveSettingsViewModels => _serverArchiveSettingsViewModels;
+        public ReadOnlyObservableCollection<TcpPrinterConfigViewModel> TcpPrinterConfigsViewModels => _tcpPrinterConfigsViewModels;
         public ObservableCollection<string> LogTypes { get; } = new ObservableCollection<string>();
 
         private string _serverSchemeHost;
@@ -160,7 +160,7 @@ namespace PrinoVan.ViewModel
         public ReactiveCommand<Unit, Unit> OpenUploadSettingsEditWindowCommand { get; }
         public ReactiveCommand<UploadSettingViewModel, Unit> DeleteUploadSettingCommand { get; }
 
-        public ReactiveCommand<Unit, Unit> OpenDownlodSettingsEditWindowCommand { get; }
+        public ReactiveCommand<Unit, Unit> OpenDownloadSettingsEditWindowCommand { get; }
         public ReactiveCommand<DownloadSettingViewModel, Unit> DeleteDownloadSettingCommand { get; }
 
         public ReactiveCommand<Unit, Unit> OpenLogsFolderCommand { get; }
@@ -182,13 +182,13 @@ namespace PrinoVan.ViewModel
         public ReactiveCommand<TcpPrinterConfigViewModel, Unit> DeleteRawTcpPrinterConfigCommand { get; }
 
         public ReactiveCommand<Unit, Unit> ShowClawPdfInstallationErrorMsgBox { get; }
-        public ReactiveCommand<Unit, Unit> ManageTaskSchdulerJobsCommand { get; }
+        public ReactiveCommand<Unit, Unit> ManageTaskSchedulerJobsCommand { get; }
         public ReactiveCommand<Unit, Unit> OpenSystemConfigurationWindowCommand { get; }
         public ReactiveCommand<Unit, Unit> OpenCatClientManual { get; }
         public ReactiveCommand<Unit, Unit> RestartCATWithNewVersionCommand { get; }
 
 #pragma warning disable IDE0060 // Remove unused parameter
-        public bool IsAutostartEnabled { get => Startup.GetAutostartEnabled("CAT Client", MiscUtils.GetLauncherPathOrAppPath()) ?? false; set => Startup.SetAutostartEnabled(value, "CAT Client", MiscUtils.GetLauncherPathOrAppPath()); }
+        public bool IsAutostartEnabled { get => Startup.GetAutostartEnabled(App.STARTUP_REG_VALUE_NAME, MiscUtils.GetLauncherPathOrAppPath()) ?? false; set => Startup.SetAutostartEnabled(value, App.STARTUP_REG_VALUE_NAME, MiscUtils.GetLauncherPathOrAppPath()); }
 #pragma warning restore IDE0060 // Remove unused parameter
 
         public SettingsWindowViewModel(Func<bool> close)
@@ -219,20 +219,20 @@ namespace PrinoVan.ViewModel
             PrinterSettings.Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(ps => new PrinterSettingViewModel(ps, PrinterSettings))
-                .Bind(out _printerSettings)
+                .Bind(out _printerSettingsViewModels)
                 .Subscribe()
                 .DisposeWith(_disposables);
 
             ServerArchiveSettings.Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Transform(sas => new ServerArchiveSettingViewModel(sas))
-                .Bind(out _serverArchiveSettings)
+                .Bind(out _serverArchiveSettingsViewModels)
                 .Subscribe()
                 .DisposeWith(_disposables);
 
             TcpPrinterConfigs.Connect()
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Bind(out _tcpPrinterConfigs)
+                .Bind(out _tcpPrinterConfigsViewModels)
                 .Subscribe()
                 .DisposeWith(_disposables);
 
@@ -270,7 +270,7 @@ namespace PrinoVan.ViewModel
                 UploadSettings.Remove(setting.UploadSetting);
             });
 
-            OpenDownlodSettingsEditWindowCommand = ReactiveCommand.Create(() => {
+            OpenDownloadSettingsEditWindowCommand = ReactiveCommand.Create(() => {
                 DownloadSettingEditWindow window = new DownloadSettingEditWindow();
                 DownloadSetting downloadSetting = new DownloadSetting();
 
@@ -367,7 +367,7 @@ namespace PrinoVan.ViewModel
                 MessageBox.Show(ClawPdfInstallationErrorMessage, "clawPDF installation error", MessageBoxButton.OK, MessageBoxImage.Hand);
             });
 
-            ManageTaskSchdulerJobsCommand = ReactiveCommand.Create(() => {
+            ManageTaskSchedulerJobsCommand = ReactiveCommand.Create(() => {
                 Window window = new TaskSchedulerJobWindow();
                 window.ShowDialog();
             });
@@ -754,8 +754,8 @@ namespace PrinoVan.ViewModel
         private void DoServicesExist(out bool doesTcpPrinterServiceExist, out bool doesSpoolListenerServiceExist)
         {
             ServiceController[] serviceControllers = ServiceController.GetServices();
-            doesTcpPrinterServiceExist = serviceControllers.Any(x => x.ServiceName == "CATClientTCPPrinterService");
-            doesSpoolListenerServiceExist = serviceControllers.Any(x => x.ServiceName == "CATClientSpoolListenerService");
+            doesTcpPrinterServiceExist = serviceControllers.Any(x => x.ServiceName == Service.TcpPrinterService.TcpPrinterService.SERVICE_NAME);
+            doesSpoolListenerServiceExist = serviceControllers.Any(x => x.ServiceName == Service.SpoolListenerService.SpoolListenerService.SERVICE_NAME);
         }
 
         private bool IsTcpPrinterEnabled(out bool wasEnabledBefore)

@@ -45,8 +45,8 @@ namespace PrinoVan.ViewModel
                     return;
                 }
 
-                if (await UiUtils.CheckIfInterfaceTokenExistsForImport(SpoolListenerConfig.InterfaceToken)
-                    .ConfigureAwait(true) == false)
+                if (!await UiUtils.CheckIfInterfaceTokenExistsForImport(SpoolListenerConfig.InterfaceToken)
+                    .ConfigureAwait(true))
                     return;
 
 

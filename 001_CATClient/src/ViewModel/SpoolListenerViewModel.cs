@@ -20,8 +20,7 @@ namespace PrinoVan.ViewModel
             SpoolListenerConfig = spoolListenerConfig;
             EditCommand = ReactiveCommand.Create(() =>
             {
-                var spoolListenerConfigEditWindow = new SpoolListenerConfigEditWindow();
-                spoolListenerConfigEditWindow.ShowDialog(spoolListenerConfig);
+                new SpoolListenerConfigEditWindow().ShowDialog(spoolListenerConfig);
             });
 
             SpoolListenerConfig.PropertyChanged += (s, e) =>

@@ -58,7 +58,7 @@ namespace PrinoVan.ViewModel
             _closeAction = closeAction;
 
             SystemConfiguration =
-                (SystemConfiguration)IoC.SystemConfigurationProvider.Instance.Clone();
+                IoC.SystemConfigurationProvider.Instance.Clone();
             DecryptedProxyPassword =
                 PasswordUtils.DecryptPasswordIfPossible(SystemConfiguration.ProxyPassword,
                     DataProtectionScope.LocalMachine);

@@ -35,8 +35,8 @@ namespace PrinoVan.ViewModel
             
             EditCommand = ReactiveCommand.Create(() =>
             {
-                var tcpPrinterConfigViewModel = new TcpPrinterConfigEditWindow();
-                tcpPrinterConfigViewModel.ShowDialog(this);
+                var tcpPrinterConfigEditWindow = new TcpPrinterConfigEditWindow();
+                tcpPrinterConfigEditWindow.ShowDialog(this);
             });
         }
 

@@ -150,7 +150,7 @@ namespace PrinoVan.ViewModel
 
                     var directoryNameArchivePath = System.IO.Path.GetDirectoryName(archivepath);
 
-                    if ( (directoryNameArchivePath != null) && ((directoryNameArchivePath + "\\").StartsWith(sourcepath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) == true) )
+                    if ( (directoryNameArchivePath != null) && ((directoryNameArchivePath + "\\").StartsWith(sourcepath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) )
                     {
                         return false;
                     }
