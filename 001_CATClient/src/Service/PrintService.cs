@@ -92,9 +92,10 @@ namespace PrinoVan.Service
             var pathInTemp = Path.Combine(Path.GetTempPath(), "cat-client-print-service");
             Directory.CreateDirectory(pathInTemp);
             var fileInTempPath = Path.Combine(pathInTemp, fileName);
-            if (Directory.EnumerateFiles(pathInTemp).Any(x => x == fileInTempPath))
+            string fileHashInTempPath = null;
+            if (File.Exists(fileInTempPath))
             {
-                var fileHashInTempPath = Path.Combine(pathInTemp, Guid.NewGuid().ToString());
+                fileHashInTempPath = Path.Combine(pathInTemp, Guid.NewGuid().ToString());
                 Directory.CreateDirectory(fileHashInTempPath);
                 fileInTempPath = Path.Combine(fileHashInTempPath, fileName);
             }
@@ -107,9 +108,9 @@ namespace PrinoVan.Service
             finally
             {
                 File.Delete(fileInTempPath);
-                if (fileInTempPath != Path.Combine(pathInTemp, fileName))
+                if (fileHashInTempPath != null)
                 {
-                    Directory.Delete(Path.GetDirectoryName(fileInTempPath));
+                    Directory.Delete(fileHashInTempPath);
                 }
             }
         }
